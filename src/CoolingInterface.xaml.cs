@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.ComponentModel;
 
 //ASCOM namespaces
-using ASCOM.DeviceInterfaces;
 using ASCOM.Utilities;
 using ASCOM.DriverAccess;
 
