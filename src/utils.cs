@@ -59,6 +59,8 @@ namespace ASTROMIRA_WPF
 
             foreach (XmlNode xnT in xnListO)
             {
+                // Reset per entry so objects without an M field are skipped.
+                name = "";
                 foreach (XmlNode cn in xnT.ChildNodes)
                 {
                     if (cn.Name == "M")
@@ -70,8 +72,6 @@ namespace ASTROMIRA_WPF
                     if (cn.Name == "Const")
                         Const = cn.InnerText;
                 }
-                // name is never cleared, so once one entry had an M, later entries without one are
-                // added again under that same name.
                 if (name != "")
                     mess.Add(new Messier(name, ra, dec, Const));
             }
