@@ -88,7 +88,7 @@ namespace ASTROMIRA_WPF
 
     private void buttonStartWarming_Click(object sender, RoutedEventArgs e)
     {
-
+      LaunchWarming();
     }
 
     public void LaunchWarming()
@@ -137,27 +137,15 @@ namespace ASTROMIRA_WPF
         throw new Exception("Warming is not possible, same temperatures");
       }
       // control temp chosen >= sensor temp
-      try
+      if (_targetTemp < _sensorTemp)
       {
-        if (_targetTemp < _sensorTemp)
-        {
-          throw new Exception("Warming is not possible, target temperature below sensor temperature");
-        }
-      }
-      catch (Exception e)
-      {
+        throw new Exception("Warming is not possible, target temperature below sensor temperature");
       }
 
       // control maximum target temp
-      try
+      if (_targetTemp > 20)
       {
-        if (_targetTemp > 20)
-        {
-          throw new Exception("Delta temperature is too large");
-        }
-      }
-      catch (Exception e)
-      {
+        throw new Exception("Delta temperature is too large");
       }
       if (WarmingBackgroundWorker == null)
       {
