@@ -645,28 +645,26 @@ namespace ASTROMIRA_WPF
             // The mantissa is made comma-decimal to match a culture that uses ',', so this parse
             // depends on the machine's culture.
             string CRVAL1Value = CRVAL1.Split('E')[0].Replace(" ", "").Replace(".",",");
-            // Removing every '0' strips the exponent's leading zeros, but also any zero inside it:
-            // "+10" becomes "+1". An exponent of "+00" becomes "+", which fails to parse.
-            string CRVAL1Expo = CRVAL1.Split('E')[1].Replace("0", "");
+            string CRVAL1Expo = CRVAL1.Split('E')[1];
             double RA = 0;
             
             RA = GetRA(ref CRVAL1Value, ref CRVAL1Expo);
             
             string CRVAL2Value = CRVAL2.Split('E')[0].Replace(" ", "").Replace(".", ",");
-            string CRVAL2Expo = CRVAL2.Split('E')[1].Replace("0", "");
+            string CRVAL2Expo = CRVAL2.Split('E')[1];
             double DEC = 0;
             
             DEC = GetDEC(ref CRVAL2Value, ref CRVAL2Expo);
             
             string CROTA1Value = CROTA1.Split('E')[0].Replace(" ", "").Replace(".", ",");
-            string CROTA1Expo = CROTA1.Split('E')[1].Replace("0", "");
+            string CROTA1Expo = CROTA1.Split('E')[1];
             double ANGLE = 0;
             
             ANGLE = GetANGLE(ref CROTA1Value, ref CROTA1Expo);
             ANGLE = Math.Round(ANGLE, 2);
             
             string CDELT1Value = CDELT1.Split('E')[0].Replace(" ", "").Replace(".", ",");
-            string CDELT1Expo = CDELT1.Split('E')[1].Replace("0", "");
+            string CDELT1Expo = CDELT1.Split('E')[1];
             double RESOLUTION = 0;
             
             RESOLUTION = GetRESOLUTION(ref CDELT1Value, ref CDELT1Expo);

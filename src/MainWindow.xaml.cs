@@ -5560,9 +5560,8 @@ namespace ASTROMIRA_WPF
 
                 //stick RA value
                 string CRVAL1ValueStrick = CRVAL1Value.Split('E')[0].Replace(" ", "").Replace(".", ",");
-                // Every '0' is stripped from the exponent text, so "+02" becomes "+2". The value
-                // also must contain an 'E', or indexing [1] throws.
-                string CRVAL1Expo = CRVAL1Value.Split('E')[1].Replace("0", "");
+                // The value must contain an 'E', or indexing [1] throws.
+                string CRVAL1Expo = CRVAL1Value.Split('E')[1];
 
 
                 double newDegRA = 0;
@@ -5572,17 +5571,17 @@ namespace ASTROMIRA_WPF
 
                 //stick DEC value
                 string CRVAL2ValueStrick = CRVAL2Value.Split('E')[0].Replace(" ", "").Replace(".", ",");
-                string CRVAL2Expo = CRVAL2Value.Split('E')[1].Replace("0", "");
+                string CRVAL2Expo = CRVAL2Value.Split('E')[1];
 
                 double decDec = 0;
                 decDec = GetDEC(ref CRVAL2ValueStrick, ref CRVAL2Expo);
 
                 string CROTA1ValueStrick = CROTA1Value.Split('E')[0].Replace(" ", "").Replace(".", ",");
-                string CROTA1Expo = CROTA1Value.Split('E')[1].Replace("0", "");
+                string CROTA1Expo = CROTA1Value.Split('E')[1];
                 double finalAngle = Math.Round(GetANGLE(ref CROTA1ValueStrick, ref CROTA1Expo), 2);
 
                 string CDELT1ValueStrick = CDELT1Value.Split('E')[0].Replace(" ", "").Replace(".", ",");
-                string CDELT1Expo = CDELT1Value.Split('E')[1].Replace("0", "");
+                string CDELT1Expo = CDELT1Value.Split('E')[1];
                 // CDELT1 is in degrees per pixel, so multiplying by 3600 gives arcseconds per
                 // pixel. For example, 3.0E-04 gives 1.08.
                 double finalresolution = Math.Round(GetRESOLUTION(ref CDELT1ValueStrick, ref CDELT1Expo) * 3600, 4);
