@@ -496,9 +496,9 @@ namespace ASTROMIRA_WPF
             // RA in hours, minutes and seconds to radians: hours*15 + minutes/4 + seconds/240
             // gives degrees. Example: 5h 30m 0s = 82.5 degrees = 1.4399 rad.
             double RA = (double.Parse(RAHH) * 15 + double.Parse(RAMM) / 4 + double.Parse(RASS) / 240) * Math.PI / 180;
-            // Degrees, minutes and seconds are all added, so for a negative declination the
-            // minutes and seconds push the value toward zero rather than further south.
-            double Dec = (double.Parse(DECdeg) + double.Parse(DECmin) / 60 + double.Parse(DECsec) / 3600) * Math.PI / 180;
+            // The sign of the degrees field applies to the whole value, so -12:30:00 is -12.5 degrees
+            // (and -00:30:00 is -0.5).
+            double Dec = (DECdeg.Trim().StartsWith("-") ? -1 : 1) * (Math.Abs(double.Parse(DECdeg)) + double.Parse(DECmin) / 60 + double.Parse(DECsec) / 3600) * Math.PI / 180;
             // FOV boxes hold arcminutes; /60 gives degrees, then radians.
             double fovX = double.Parse(this.textBoxFOVX.Text) / 60 * Math.PI / 180; // en radian
             double fovY = double.Parse(this.textBoxFOVY.Text) / 60 * Math.PI / 180;
