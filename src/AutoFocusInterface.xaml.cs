@@ -1280,18 +1280,19 @@ namespace ASTROMIRA_WPF
             int height = image.GetLength(1);
             int pixelDepth = 3;
 
-            byte[][][] array = new byte[height][][];
+            byte[][][] array = new byte[pixelDepth][][];
 
-            for (int i = 0; i < height; i++)
+            for (int i = 0; i < pixelDepth; i++)
             {
-                array[i] = new byte[width][];
+                array[i] = new byte[height][];
 
-                for (int j = 0; j < width; j++)
+                for (int j = 0; j < height; j++)
                 {
-                    array[i][j] = new byte[3];
-                    for (int k = 0; k < pixelDepth; k++)
+                    array[i][j] = new byte[width];
+                    for (int k = 0; k < width; k++)
                     {
-                        array[i][j][k] = (byte)image[j, i, k];
+                        // Laid out [plane][row][column], like the 16-bit path.
+                        array[i][j][k] = (byte)image[k, j, i];
                     }
                 }
             }
@@ -1450,7 +1451,8 @@ namespace ASTROMIRA_WPF
         private void EditHeaderRGB16bits(int[,,] image, Header hdr)
         {
             hdr.AddValue("SIMPLE", "T", "file does conform to FITS standard");
-            hdr.AddValue("BITPIX", GetBitPerSample(), "number of bits per data pixel");
+            // 12-bit colour data is written here too, as 16-bit values.
+            hdr.AddValue("BITPIX", 16, "number of bits per data pixel");
             hdr.AddValue("NAXIS", 3, "number of data axes");
             hdr.AddValue("NAXIS1", image.GetLength(0), "length of data axis 1");
             hdr.AddValue("NAXIS2", image.GetLength(1), "length of data axis 2");

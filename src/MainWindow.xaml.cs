@@ -3327,7 +3327,8 @@ namespace ASTROMIRA_WPF
 
             //Image format
             hdr.AddValue("SIMPLE", "T", "file does conform to FITS standard");
-            hdr.AddValue("BITPIX", (GetBitPerSample()), "number of bits per data pixel");
+            // 12-bit colour data is written here too, as 16-bit values.
+            hdr.AddValue("BITPIX", (16), "number of bits per data pixel");
             hdr.AddValue("NAXIS", 3, "number of data axes");
             hdr.AddValue("NAXIS1", image.GetLength(0), "length of data axis 1");
             hdr.AddValue("NAXIS2", image.GetLength(1), "length of data axis 2");
@@ -3546,26 +3547,9 @@ namespace ASTROMIRA_WPF
 
         private object ConvertImageArrayRGB12bits(int[,,] image)
         {
-            int sizeX = image.GetLength(0);
-            int sizeY = image.GetLength(1);
-
-            short[][][] destinationArray = new short[sizeX][][];
-            for (int i = 0; i < sizeX; i++)
-            {
-                destinationArray[i] = new short[sizeY][];
-                for (int j = 0; j < sizeY; j++)
-                {
-                    destinationArray[i][j] = new short[3];
-                    for (int k = 0; k < 3; k++)
-                    {
-                        // This layout is x, then y, then channel, unlike the 16-bit RGB path's
-                        // channel, row, column. The offset of 32768 is the same and matches BZERO
-                        // in EditHeaderRGB16bits.
-                        destinationArray[i][j][k] = (short)(image[i, j, k] - 32768);
-                    }
-                }
-            }
-            return destinationArray;
+            // 12-bit colour is laid out channel, row, column and offset by 32768 like the 16-bit
+            // path, which matches BZERO in EditHeaderRGB16bits.
+            return ConvertImageArrayRGB16bits(image);
         }
 
         private object ConvertImageArrayRGB8bits(int[,,] image)
@@ -3573,16 +3557,16 @@ namespace ASTROMIRA_WPF
             int sizeX = image.GetLength(0);
             int sizeY = image.GetLength(1);
 
-            byte[][][] destinationArray = new byte[sizeY][][];
-            for (int i = 0; i < sizeY; i++)
+            byte[][][] destinationArray = new byte[3][][];
+            for (int k = 0; k < 3; k++)
             {
-                destinationArray[i] = new byte[sizeX][];
-                for (int j = 0; j < sizeX; j++)
+                destinationArray[k] = new byte[sizeY][];
+                for (int i = 0; i < sizeY; i++)
                 {
-                    destinationArray[i][j] = new byte[3];
-                    for (int k = 0; k < 3; k++)
+                    destinationArray[k][i] = new byte[sizeX];
+                    for (int j = 0; j < sizeX; j++)
                     {
-                        destinationArray[i][j][k] = (byte)image[j, i, k];
+                        destinationArray[k][i][j] = (byte)image[j, i, k];
                     }
                 }
             }
