@@ -3949,6 +3949,8 @@ namespace ASTROMIRA_WPF
                 image.SetField(global::BitMiracle.LibTiff.Classic.TiffTag.COMPRESSION, global::BitMiracle.LibTiff.Classic.Compression.NONE);
                 image.SetField(global::BitMiracle.LibTiff.Classic.TiffTag.FILLORDER, global::BitMiracle.LibTiff.Classic.FillOrder.MSB2LSB);
 
+                // Each value is scaled to 0..255 by the camera's bit depth, as the previews are.
+                double maxValue = Math.Pow(2, GetBitPerSample()) - 1;
                 for (short channel = 0; channel < 3; channel++)
                 {
                     for (int i = 0; i < height; i++)
@@ -3956,9 +3958,7 @@ namespace ASTROMIRA_WPF
                         byte[] buf = new byte[width];
                         for (int j = 0; j < width; j++)
                         {
-                            // The value is truncated to a byte without scaling, so only 8-bit
-                            // camera data comes out intact.
-                            buf[j] = (byte)_imageRGB[j, i, channel];
+                            buf[j] = (byte)Math.Round(255.0 * _imageRGB[j, i, channel] / maxValue, 0);
                         }
 
                         image.WriteScanline(buf, i, channel);
@@ -4009,13 +4009,14 @@ namespace ASTROMIRA_WPF
                 image.SetField(global::BitMiracle.LibTiff.Classic.TiffTag.FILLORDER, global::BitMiracle.LibTiff.Classic.FillOrder.MSB2LSB);
 
 
+                // Like the colour TIFF, values are scaled to 8 bits by the camera's bit depth.
+                double maxValue = Math.Pow(2, GetBitPerSample()) - 1;
                 for (int yy = 0; yy < height; yy++)
                 {
                     byte[] buf = new byte[width];
                     for (int xx = 0; xx < width; xx++)
                     {
-                        // Like the colour TIFF, values are cut to 8 bits without scaling.
-                        buf[xx] = (byte)_imageMono[xx, yy];
+                        buf[xx] = (byte)Math.Round(255.0 * _imageMono[xx, yy] / maxValue, 0);
                     }
                     try
                     {
