@@ -67,12 +67,10 @@ namespace FreeImageAPI
 
         /// <summary>
         /// Fills the 256 entries of lookUpTable: brightness and contrast in percent (-100..100, 0
-        /// leaves the table alone), gamma (1 leaves it alone), invert gives 255 - v. Returns the
-        /// number of adjustments made.
+        /// leaves the table alone), gamma (1 leaves it alone), invert gives 255 - v.
         /// </summary>
-        public static int GetAdjustColorsLookupTable(byte[] lookUpTable, double brightness, double contrast, double gamma, bool invert)
+        public static void GetAdjustColorsLookupTable(byte[] lookUpTable, double brightness, double contrast, double gamma, bool invert)
         {
-            int adjustments = (brightness != 0 ? 1 : 0) + (contrast != 0 ? 1 : 0) + (gamma != 1 ? 1 : 0) + (invert ? 1 : 0);
             for (int i = 0; i < 256; i++)
             {
                 double v = i;
@@ -85,7 +83,6 @@ namespace FreeImageAPI
                 v = Math.Max(0, Math.Min(255, Math.Round(v)));
                 lookUpTable[i] = (byte)(invert ? 255 - v : v);
             }
-            return adjustments;
         }
 
         public static bool AdjustCurve(FIBITMAP dib, byte[] lookUpTable, FREE_IMAGE_COLOR_CHANNEL channel)

@@ -25,8 +25,6 @@ namespace guider
     public class SettleProgress
     {
         public bool Done;
-        public int Status;
-        public string Error;
     }
 
     public class Guider : IDisposable
@@ -40,7 +38,7 @@ namespace guider
         private TcpClient client;
         private StreamWriter writer;
         private int lastId;
-        private SettleProgress settleDone;
+        private bool settleDone;
 
         private Guider(string host, uint instance)
         {
@@ -126,9 +124,9 @@ namespace guider
         {
             lock (sync)
             {
-                if (settleDone != null)
+                if (settleDone)
                 {
-                    return settleDone;
+                    return new SettleProgress { Done = true };
                 }
             }
             return new SettleProgress { Done = !IsSettling() };
@@ -188,7 +186,7 @@ namespace guider
         {
             lock (sync)
             {
-                settleDone = null;
+                settleDone = false;
             }
             Call(method, parameters);
         }
@@ -254,7 +252,7 @@ namespace guider
                         }
                         else if ((string)message["Event"] == "SettleDone")
                         {
-                            settleDone = new SettleProgress { Done = true, Status = (int?)message["Status"] ?? 0, Error = (string)message["Error"] };
+                            settleDone = true;
                         }
                     }
                 }
