@@ -1449,6 +1449,7 @@ namespace ASTROMIRA_WPF
 
                 // A connect stores the mount's current position as the selected object. SYNC right
                 // after connecting therefore syncs to where the mount already points.
+                selectedObject = new SkyObject();
                 selectedObject._name = "current";
                 selectedObject._RA = utilitaireASCOM.HoursToHMS(MyTelescope.RightAscension);
                 selectedObject._DEC = utilitaireASCOM.DegreesToDMS(MyTelescope.Declination);
