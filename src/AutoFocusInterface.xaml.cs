@@ -395,6 +395,9 @@ namespace ASTROMIRA_WPF
             if (!backgroundWorkerFocus.IsBusy)
             {
                 _isBusy = false;
+                countError = 0;
+                countCancel = 0;
+                countSuccess = 0;
                 backgroundWorkerFocus.RunWorkerAsync();
             }
             else
@@ -803,9 +806,8 @@ namespace ASTROMIRA_WPF
         {
             if (e.Error != null)
             {
-                // Each counter is only ever incremented, so each branch acts only on the first
-                // outcome of that kind for this window instance. That includes the final focuser
-                // move on success.
+                // The counters are reset at each Start, so each branch acts once per run. That
+                // includes the final focuser move on success.
                 if (countError == 0)
                 {
                     System.Windows.MessageBox.Show("Oups something went wrong...Auto Focus failed");
