@@ -274,8 +274,9 @@ namespace ASTROMIRA_WPF
             _commandParametersBuilder.Append(" ");
             _commandParametersBuilder.Append(textBoxPixelSizeX.Text.Replace(",", ".").ToString());
             _commandParametersBuilder.Append(" ");
-            // Mount RA is in hours and Dec in degrees, rounded to two decimals as a search hint.
-            _commandParametersBuilder.Append(Math.Round(MyTelescope.RightAscension, 2).ToString().Replace(",", ".").ToString());
+            // Mount RA in hours is turned into degrees, as the solver takes it, and Dec is in
+            // degrees; both are rounded to two decimals as a search hint.
+            _commandParametersBuilder.Append(Math.Round(MyTelescope.RightAscension * 15, 2).ToString().Replace(",", ".").ToString());
             _commandParametersBuilder.Append(" ");
             _commandParametersBuilder.Append(Math.Round(MyTelescope.Declination, 2).ToString().Replace(",", ".").ToString());
             _commandParametersBuilder.Append(" ");
@@ -604,10 +605,8 @@ namespace ASTROMIRA_WPF
         private void DisplayCoordsAstrometryFromASTAP()
         {
             FileInfo fileinfo = new FileInfo(_astrometryImagePath);
-            // The result file sits beside the image with the extension swapped to .wcs; the
-            // lowercase replacements run first so ".fits" is not half-replaced as ".fit". Other
-            // extensions are left unchanged and the file is then not found.
-            string file = fileinfo.Name.Replace(".fits", ".wcs").Replace(".fit", ".wcs").Replace(".FITS", ".wcs").Replace(".FIT", ".wcs");
+            // The result file sits beside the image with the extension swapped to .wcs.
+            string file = System.IO.Path.ChangeExtension(fileinfo.Name, ".wcs");
             string path = System.IO.Path.Combine(fileinfo.DirectoryName, file);
             if (!File.Exists(path))
             {
@@ -1085,7 +1084,7 @@ namespace ASTROMIRA_WPF
         private void DisplayCoordsAstrometryFromPSPW()
         {
             FileInfo fileinfo = new FileInfo(_astrometryImagePath);
-            string file = fileinfo.Name.Replace(".fits", ".apm").Replace(".fit", ".apm").Replace(".FITS", ".apm").Replace(".FIT", ".apm");
+            string file = System.IO.Path.ChangeExtension(fileinfo.Name, ".apm");
             string path = System.IO.Path.Combine(fileinfo.DirectoryName, file);
             if (!File.Exists(path))
             {
