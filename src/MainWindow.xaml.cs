@@ -5441,8 +5441,7 @@ namespace ASTROMIRA_WPF
                 //Read effective exposure duration
                 _effectiveDuration = Math.Round(MyCamera.LastExposureDuration, 0);
 
-                // Plate solving needs the FITS name, but this writes whichever format is selected,
-                // so a TIFF run has no FITS file for Astrometry to read.
+                // Writes the format chosen for the series; Astrometry() solves that file.
                 if (_fileExtentsion == ".TIFF")
                 {
                     CreateImageTIFF();
@@ -5464,6 +5463,8 @@ namespace ASTROMIRA_WPF
 
         private void Astrometry()
         {
+            // The image Imaging() has just written, in the format chosen for the series.
+            string imageFileName = _fileExtentsion == ".TIFF" ? _imageFileNameTIFF : _imageFileNameFITS;
 
             //Launch ASTAP plate solving
             System.Diagnostics.Process process = new System.Diagnostics.Process();
@@ -5474,7 +5475,7 @@ namespace ASTROMIRA_WPF
             startInfo.UseShellExecute = false;
             startInfo.FileName = _astapPath;
 
-            startInfo.Arguments = BuildASTAPCommandParameters();
+            startInfo.Arguments = BuildASTAPCommandParameters(imageFileName);
             process.StartInfo = startInfo;
 
             process.Start();
@@ -5495,13 +5496,12 @@ namespace ASTROMIRA_WPF
             }
 
             // Only exit code 0 counts as a successful solve. The solution is then read from a .wcs
-            // file written next to the FITS image with the same base name.
+            // file written next to the image with the same base name.
             if (process.HasExited && process.ExitCode == 0)
             {
-                FileInfo f = new FileInfo(_imageFileNameFITS);
-                // Covers both the upper and lower case .fits/.fit endings. For example,
-                // M31_...FITS becomes M31_...wcs.
-                string fileName = f.Name.Replace(".fits", ".wcs").Replace(".fit", ".wcs").Replace(".FITS", ".wcs").Replace(".FIT", ".wcs");
+                FileInfo f = new FileInfo(imageFileName);
+                // For example, M31_...FITS or M31_...TIFF becomes M31_...wcs.
+                string fileName = System.IO.Path.ChangeExtension(f.Name, ".wcs");
                 string filePathComplete = System.IO.Path.Combine(f.DirectoryName, fileName);
 
 
@@ -5600,10 +5600,9 @@ namespace ASTROMIRA_WPF
 
 
         /// <summary>
-        /// Passes only -f with the quoted FITS path, so quoting keeps paths with spaces intact. It
-        /// always uses the FITS name, even when TIFF output was chosen.
+        /// Passes only -f with the quoted image path, so quoting keeps paths with spaces intact.
         /// </summary>
-        private string BuildASTAPCommandParameters()
+        private string BuildASTAPCommandParameters(string imageFileName)
         {
             StringBuilder PS_Arg = new StringBuilder();
 
@@ -5613,7 +5612,7 @@ namespace ASTROMIRA_WPF
 
             PS_Arg.Append("-f");
             PS_Arg.Append(" ");
-            PS_Arg.Append("\"" + _imageFileNameFITS + "\"");
+            PS_Arg.Append("\"" + imageFileName + "\"");
 
             return PS_Arg.ToString();
 
