@@ -1,6 +1,10 @@
 using System.Configuration;
 using Xunit;
 
+// Under Mono, the first reads of the exe's configuration and the first loads of the exe race when
+// test classes run at once; the program itself makes them on one thread.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace AstroMira.Tests
 {
     public class SettingsTests
