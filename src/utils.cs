@@ -181,12 +181,13 @@ namespace ASTROMIRA_WPF
 
         internal static double ReturnDeclinationInDouble(string deg, string min, string arcsec)
         {
-            // A leading minus applies only to the degrees: "-12","30","0" gives -11.5, not -12.5.
-            // Parsing uses the current culture and throws on text that is not a number.
-            double dec = double.Parse(deg);
+            // A leading minus applies to the whole value: "-12","30","0" gives -12.5, and
+            // "-0","30","0" gives -0.5. Parsing uses the current culture and throws on text that
+            // is not a number.
+            double dec = Math.Abs(double.Parse(deg));
             double Decmin = double.Parse(min);
             double sec = double.Parse(arcsec);
-            double decimalDecll = dec + (Decmin / 60) + (sec / 3600);
+            double decimalDecll = (deg.Trim().StartsWith("-") ? -1 : 1) * (dec + (Decmin / 60) + (sec / 3600));
 
             return decimalDecll;
         }

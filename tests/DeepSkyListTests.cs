@@ -54,5 +54,17 @@ namespace AstroMira.Tests
                 Assert.False(string.IsNullOrEmpty(skyObject._Constellation), skyObject._name);
             }
         }
+
+        [Fact]
+        public void NegativeDeclinationPartsGiveBackTheWholeNegativeValue()
+        {
+            // The sign of the degrees applies to the minutes and seconds too, also south of 0 and above -1.
+            foreach (double dec in new[] { -12.5, -0.5, 38.75 })
+            {
+                string[] parts = Utils.ReturnDeclinationInDegree(dec);
+
+                Assert.Equal(dec, Utils.ReturnDeclinationInDouble(parts[0], parts[1], parts[2]), 6);
+            }
+        }
     }
 }
