@@ -323,6 +323,7 @@ namespace ASTROMIRA_WPF
             _imageFileNameBMP = @"./LocalImages/Ha.png";
             // Loads the bundled image both as a System.Drawing bitmap for coordinate scaling and
             // as the WPF source for display.
+            if (_displayedBitmap != null) _displayedBitmap.Dispose();
             _displayedBitmap = (Bitmap)System.Drawing.Image.FromFile(_imageFileNameBMP);
             BitmapImage img = new BitmapImage();
             img.BeginInit(); 
@@ -429,8 +430,8 @@ namespace ASTROMIRA_WPF
                 }
                 else
                 {
-                    // A pass where another step is busy does nothing and still uses up an
-                    // iteration of i.
+                    // A pass where another step is busy (a manual meridian flip in its own
+                    // worker) waits a second and is taken again, so no frame is skipped.
                     if (!_isBusy && !_isDithering && !_isMeridianFlipping)
                     {
                         if (!_isSnapshot)
@@ -644,8 +645,8 @@ namespace ASTROMIRA_WPF
 
                         CaptureBackgroundWorker.ReportProgress(9960);
 
-                        //test if picture is ready
-                        while (!MyCamera.ImageReady)
+                        //test if picture is ready, or stop waiting when the capture is cancelled
+                        while (!MyCamera.ImageReady && !CaptureBackgroundWorker.CancellationPending)
                         {
                             Thread.Sleep(100);
                         }
@@ -706,6 +707,11 @@ namespace ASTROMIRA_WPF
                         }
                        
 
+                    }
+                    else
+                    {
+                        Thread.Sleep(1000);
+                        i--;
                     }
 
 
@@ -877,7 +883,7 @@ namespace ASTROMIRA_WPF
 
             if (e.ProgressPercentage == 9984)
             {
-                toolStripStatusLabel2.Content = "Pointing to RA: " + utilitaireASCOM.DegreesToHMS(_MeridianFlipRA) + " DEC: " + utilitaireASCOM.DegreesToDMS(_MeridianFlipDEC, ":", ":", "");
+                toolStripStatusLabel2.Content = "Pointing to RA: " + utilitaireASCOM.HoursToHMS(_MeridianFlipRA) + " DEC: " + utilitaireASCOM.DegreesToDMS(_MeridianFlipDEC, ":", ":", "");
                 toolStripStatusLabel3.Content = "";
             }
 
@@ -1192,8 +1198,8 @@ namespace ASTROMIRA_WPF
 
             }
 
-                //connect to phd2
-                using (_guider = guider.Guider.Factory("localhost", 1))
+                //connect to phd2; the guider stays open until Disconnect or Exit
+                _guider = guider.Guider.Factory("localhost", 1);
                 {
 
                 try
@@ -2169,6 +2175,13 @@ namespace ASTROMIRA_WPF
 
         private void buttonStartPicture_Click(object sender, RoutedEventArgs e)
         {
+            //Exit if a Capture is running, before any setting of the running capture is changed
+            if (CaptureBackgroundWorker.IsBusy)
+            {
+                MessageBox.Show("A capture is running, please cancel first if needed");
+                return;
+            }
+
             try
             {
                 //Check if initials settings are OK before start capturing
@@ -2182,20 +2195,9 @@ namespace ASTROMIRA_WPF
                 return;
             }
 
-
-
-            //Exit if a Capture is running or start if process is not busy
-            if (CaptureBackgroundWorker.IsBusy)
-            {
-                MessageBox.Show("A capture is running, please cancel first if needed");
-                return;
-            }
-            else
-            {
-                _isAcquisitionStarted = true;
-                buttonStopPicture.Background = System.Windows.Media.Brushes.DarkGray;
-                CaptureBackgroundWorker.RunWorkerAsync();
-            }
+            _isAcquisitionStarted = true;
+            buttonStopPicture.Background = System.Windows.Media.Brushes.DarkGray;
+            CaptureBackgroundWorker.RunWorkerAsync();
         }
 
 
@@ -2354,6 +2356,11 @@ namespace ASTROMIRA_WPF
             {
                 _ditherOnImage = Int32.Parse(textBoxDitherImage.Text);
 
+                // Dithering every 0 images would divide by zero in the capture loop.
+                if (_isDitherActivated && _ditherOnImage == 0)
+                {
+                    throw new Exception("Check dither on image parameter");
+                }
             }
             catch (Exception)
             {
@@ -2721,7 +2728,7 @@ namespace ASTROMIRA_WPF
 
                 _imageRGB = (int[,,])MyCamera.ImageArray;
 
-                if (GetBitPerSample() == 16)
+                if (GetBitPerSample() == 16 || GetBitPerSample() == 14)
                 {
                     Create_FITS_RGB_Image16bits();
                 }
@@ -2738,7 +2745,8 @@ namespace ASTROMIRA_WPF
             if (MyCamera.SensorType.ToString() == "Monochrome")
             {
                 _imageMono = (int[,])MyCamera.ImageArray;
-                if (GetBitPerSample() == 16 || GetBitPerSample() == 12)
+                // 14-bit data is written as 16-bit values too, like 12-bit data.
+                if (GetBitPerSample() == 16 || GetBitPerSample() == 14 || GetBitPerSample() == 12)
                 {
                     Create_FITS_Mono_Image16bits();
                 }
@@ -2782,6 +2790,9 @@ namespace ASTROMIRA_WPF
 
                 if (GetBitPerSample() == 16)
                 { Create_Bitmap_RGB16bits(_imageRGB); }
+
+                if (GetBitPerSample() == 14)
+                { Create_Bitmap_RGB14bits(_imageRGB); }
 
                 if (GetBitPerSample() == 12)
                 { Create_Bitmap_RGB12bits(_imageRGB); }
@@ -2828,7 +2839,9 @@ namespace ASTROMIRA_WPF
                 // failure the bundled default image is shown.
                 interfaceImage.Source = new BitmapImage(new Uri(_imageFileNameBMP, UriKind.Absolute));
                 // A System.Drawing copy is kept so mouse positions can be scaled to sensor pixels,
-                // and so the auto-focus window can crop it.
+                // and so the auto-focus window can crop it. The previous copy is released, which
+                // also unlocks its PNG.
+                if (_displayedBitmap != null) _displayedBitmap.Dispose();
                 _displayedBitmap = (Bitmap)System.Drawing.Image.FromFile(_imageFileNameBMP);
 
             }
@@ -2888,7 +2901,7 @@ namespace ASTROMIRA_WPF
 
                 _imageRGB = (int[,,])MyCamera.ImageArray;
 
-                if (GetBitPerSample() == 16)
+                if (GetBitPerSample() == 16 || GetBitPerSample() == 14)
                 {
                     Create_FITS_RGB_Image16bits();
                 }
@@ -2906,7 +2919,8 @@ namespace ASTROMIRA_WPF
             if (MyCamera.SensorType.ToString() == "Monochrome")
             {
                 _imageMono = (int[,])MyCamera.ImageArray;
-                if (GetBitPerSample() == 16 || GetBitPerSample() == 12)
+                // 14-bit data is written as 16-bit values too, like 12-bit data.
+                if (GetBitPerSample() == 16 || GetBitPerSample() == 14 || GetBitPerSample() == 12)
                 {
                     Create_FITS_Mono_Image16bits();
                 }
@@ -2949,6 +2963,9 @@ namespace ASTROMIRA_WPF
 
                 if (GetBitPerSample() == 16)
                 { Create_Bitmap_RGB16bits(_imageRGB); }
+
+                if (GetBitPerSample() == 14)
+                { Create_Bitmap_RGB14bits(_imageRGB); }
 
                 if (GetBitPerSample() == 12)
                 { Create_Bitmap_RGB12bits(_imageRGB); }
@@ -3225,7 +3242,14 @@ namespace ASTROMIRA_WPF
 
             hdr.AddValue("YORGSUBF", (int)0, "Sub frame Y position");
 
-            hdr.AddValue("EGAIN", MyCamera.ElectronsPerADU, "Electronic gain in e-/ADU");
+            try
+            {
+                hdr.AddValue("EGAIN", MyCamera.ElectronsPerADU, "Electronic gain in e-/ADU");
+            }
+            catch (Exception)
+            {
+                //return 0 by default
+            }
 
             hdr.AddValue("SWCREATE", "AstroMira  v2.0", "Imaging software ");
 
@@ -3295,7 +3319,14 @@ namespace ASTROMIRA_WPF
 
             hdr.AddValue("YORGSUBF", (int)0, "Sub frame Y position");
 
-            hdr.AddValue("EGAIN", MyCamera.ElectronsPerADU, "Electronic gain in e-/ADU");
+            try
+            {
+                hdr.AddValue("EGAIN", MyCamera.ElectronsPerADU, "Electronic gain in e-/ADU");
+            }
+            catch (Exception)
+            {
+                //return 0 by default
+            }
 
             hdr.AddValue("SWCREATE", "AstroMira  v2.0", "Imaging software ");
 
@@ -3615,6 +3646,7 @@ namespace ASTROMIRA_WPF
             {
                 lockBitmap = null;
                 // mandatory if you are planned to delete the Form or PictureBox
+                myBitmap.Dispose();
 
             }
         }
@@ -3655,6 +3687,7 @@ namespace ASTROMIRA_WPF
             {
                 lockBitmap = null;
                 // mandatory if you are planned to delete the Form or PictureBox
+                myBitmap.Dispose();
 
             }
         }
@@ -3695,6 +3728,7 @@ namespace ASTROMIRA_WPF
             {
                 lockBitmap = null;
                 // mandatory if you are planned to delete the Form or PictureBox
+                myBitmap.Dispose();
 
             }
         }
@@ -3736,6 +3770,7 @@ namespace ASTROMIRA_WPF
             {
                 lockBitmap = null;
                 // mandatory if you are planned to delete the Form or PictureBox
+                myBitmap.Dispose();
 
             }
         }
@@ -3780,6 +3815,7 @@ namespace ASTROMIRA_WPF
             {
                 lockBitmap = null;
                 // mandatory if you are planned to delete the Form or PictureBox
+                myBitmap.Dispose();
 
             }
         }
@@ -3822,6 +3858,7 @@ namespace ASTROMIRA_WPF
             {
                 lockBitmap = null;
                 // mandatory if you are planned to delete the Form or PictureBox
+                myBitmap.Dispose();
 
             }
         }
@@ -3864,6 +3901,7 @@ namespace ASTROMIRA_WPF
             {
                 lockBitmap = null;
                 // mandatory if you are planned to delete the Form or PictureBox
+                myBitmap.Dispose();
 
             }
         }
@@ -3907,6 +3945,7 @@ namespace ASTROMIRA_WPF
             {
                 lockBitmap = null;
                 // mandatory if you are planned to delete the Form or PictureBox
+                myBitmap.Dispose();
 
             }
         }
@@ -5953,7 +5992,7 @@ namespace ASTROMIRA_WPF
 
             if (e.ProgressPercentage == 9984)
             {
-                toolStripStatusLabel2.Content = "Pointing to RA: " + utilitaireASCOM.DegreesToHMS(_MeridianFlipRA) + " DEC: " + utilitaireASCOM.DegreesToDMS(_MeridianFlipDEC, ":", ":", "");
+                toolStripStatusLabel2.Content = "Pointing to RA: " + utilitaireASCOM.HoursToHMS(_MeridianFlipRA) + " DEC: " + utilitaireASCOM.DegreesToDMS(_MeridianFlipDEC, ":", ":", "");
                 toolStripStatusLabel3.Content = "";
             }
 
