@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Threading;
@@ -179,6 +180,12 @@ namespace ASTROMIRA_WPF
 
         private void buttonASPS_Click(object sender, RoutedEventArgs e)
         {
+            // One solve at a time: a second one would replace the process the worker watches.
+            if (AstrometryBackgroundWorker.IsBusy)
+            {
+                MessageBox.Show("Astrometry is running, please cancel first if needed");
+                return;
+            }
             ResetErrorMessage(); // RESET
             _astrometryProcessInUse = "ASPS";
             try
@@ -199,6 +206,11 @@ namespace ASTROMIRA_WPF
         
         private void buttonBlindSolving_Click(object sender, RoutedEventArgs e)
         {
+            if (AstrometryBackgroundWorker.IsBusy)
+            {
+                MessageBox.Show("Astrometry is running, please cancel first if needed");
+                return;
+            }
             ResetErrorMessage(); // RESET
             _astrometryProcessInUse = "ASPS";
             try
@@ -264,7 +276,8 @@ namespace ASTROMIRA_WPF
             StringBuilder _commandParametersBuilder = new StringBuilder();
             _commandParametersBuilder.Append("/SOLVEFILE");
             _commandParametersBuilder.Append(" ");
-            _commandParametersBuilder.Append(imagePath);
+            // Quoted, so a path with spaces stays one argument.
+            _commandParametersBuilder.Append("\"" + imagePath + "\"");
             _commandParametersBuilder.Append(" ");
             string resultTextFileLocation = @".\Astrometry\Result.txt";
             _commandParametersBuilder.Append(resultTextFileLocation);
@@ -291,7 +304,8 @@ namespace ASTROMIRA_WPF
             StringBuilder _commandParametersBuilder = new StringBuilder();
             _commandParametersBuilder.Append("/SOLVEFILE");
             _commandParametersBuilder.Append(" ");
-            _commandParametersBuilder.Append(imagePath);
+            // Quoted, so a path with spaces stays one argument.
+            _commandParametersBuilder.Append("\"" + imagePath + "\"");
             _commandParametersBuilder.Append(" ");
             string resultTextFileLocation = @".\Astrometry\Result.txt";
             _commandParametersBuilder.Append(resultTextFileLocation);
@@ -316,6 +330,11 @@ namespace ASTROMIRA_WPF
         
         private void buttonPSPW_Click(object sender, RoutedEventArgs e)
         {
+            if (AstrometryBackgroundWorker.IsBusy)
+            {
+                MessageBox.Show("Astrometry is running, please cancel first if needed");
+                return;
+            }
             if (textBoxFOVX.Text == "" || textBoxFOVY.Text == "")
             {
                 MessageBox.Show("FOVX and FOVY are required");
@@ -401,9 +420,8 @@ namespace ASTROMIRA_WPF
                     throw new Exception("image not selected");
                 }
                 
-                string extension = System.IO.Path.GetExtension(realFilePath);
-                // The extension check is case-sensitive, so ".tif" in lower case is passed through
-                // unconverted.
+                // Upper-cased, so ".tif" in lower case is converted too.
+                string extension = System.IO.Path.GetExtension(realFilePath).ToUpperInvariant();
                 if (extension == ".TIF" || extension == ".TIFF")
                 {
                     realFilePath = Utils.ConvertTiffToJpeg(realFilePath)[0];
@@ -425,7 +443,7 @@ namespace ASTROMIRA_WPF
                     throw new Exception("image not selected");
                 }
                 
-                string extension = System.IO.Path.GetExtension(realFilePath);
+                string extension = System.IO.Path.GetExtension(realFilePath).ToUpperInvariant();
                 if (extension == ".TIF" || extension == ".TIFF")
                 {
                     realFilePath = Utils.ConvertTiffToJpeg(realFilePath)[0];
@@ -447,7 +465,7 @@ namespace ASTROMIRA_WPF
                     throw new Exception("image not selected");
                 }
 
-                string extension = System.IO.Path.GetExtension(realFilePath);
+                string extension = System.IO.Path.GetExtension(realFilePath).ToUpperInvariant();
                 if (extension == ".TIF" || extension == ".TIFF")
                 {
                     realFilePath = Utils.ConvertTiffToJpeg(realFilePath)[0];
@@ -522,6 +540,11 @@ namespace ASTROMIRA_WPF
 
         private void buttonASTAP_Click(object sender, RoutedEventArgs e)
         {
+            if (AstrometryBackgroundWorker.IsBusy)
+            {
+                MessageBox.Show("Astrometry is running, please cancel first if needed");
+                return;
+            }
             ResetErrorMessage(); // RESET
 
             _astrometryProcessInUse = "ASTAP";
@@ -580,7 +603,7 @@ namespace ASTROMIRA_WPF
             _commandParametersBuilder.Append(" ");
             _commandParametersBuilder.Append("-f");
             _commandParametersBuilder.Append(" ");
-            _commandParametersBuilder.Append(currentImage);
+            _commandParametersBuilder.Append("\"" + currentImage + "\"");
 
             if (_correctlyCalculated)
             {
@@ -594,7 +617,7 @@ namespace ASTROMIRA_WPF
                 _commandParametersBuilder.Append(" ");
                 _commandParametersBuilder.Append("-fov");
                 _commandParametersBuilder.Append(" ");
-                _commandParametersBuilder.Append(FOV.ToString());
+                _commandParametersBuilder.Append(FOV.ToString(CultureInfo.InvariantCulture));
             }
 
             string readyToBuildCommand = _commandParametersBuilder.ToString();
@@ -610,6 +633,8 @@ namespace ASTROMIRA_WPF
             string path = System.IO.Path.Combine(fileinfo.DirectoryName, file);
             if (!File.Exists(path))
             {
+                // No result: Sync and Go to keep refusing, as before any solve.
+                _astrometrySuccess = false;
                 MessageBox.Show("Sorry, Astrometry failed");
                 return;
             }
@@ -641,28 +666,28 @@ namespace ASTROMIRA_WPF
                 
             }
             
-            // The mantissa is made comma-decimal to match a culture that uses ',', so this parse
-            // depends on the machine's culture.
-            string CRVAL1Value = CRVAL1.Split('E')[0].Replace(" ", "").Replace(".",",");
+            // The values are written with a '.' decimal point and parsed that way, whatever the
+            // machine's culture.
+            string CRVAL1Value = CRVAL1.Split('E')[0].Replace(" ", "");
             string CRVAL1Expo = CRVAL1.Split('E')[1];
             double RA = 0;
             
             RA = GetRA(ref CRVAL1Value, ref CRVAL1Expo);
             
-            string CRVAL2Value = CRVAL2.Split('E')[0].Replace(" ", "").Replace(".", ",");
+            string CRVAL2Value = CRVAL2.Split('E')[0].Replace(" ", "");
             string CRVAL2Expo = CRVAL2.Split('E')[1];
             double DEC = 0;
             
             DEC = GetDEC(ref CRVAL2Value, ref CRVAL2Expo);
             
-            string CROTA1Value = CROTA1.Split('E')[0].Replace(" ", "").Replace(".", ",");
+            string CROTA1Value = CROTA1.Split('E')[0].Replace(" ", "");
             string CROTA1Expo = CROTA1.Split('E')[1];
             double ANGLE = 0;
             
             ANGLE = GetANGLE(ref CROTA1Value, ref CROTA1Expo);
             ANGLE = Math.Round(ANGLE, 2);
             
-            string CDELT1Value = CDELT1.Split('E')[0].Replace(" ", "").Replace(".", ",");
+            string CDELT1Value = CDELT1.Split('E')[0].Replace(" ", "");
             string CDELT1Expo = CDELT1.Split('E')[1];
             double RESOLUTION = 0;
             
@@ -692,7 +717,7 @@ namespace ASTROMIRA_WPF
         }
         
         /// <summary>
-        /// Rebuilds mantissa × 10^exponent by hand with signs handled separately. Example: "2,7"
+        /// Rebuilds mantissa × 10^exponent by hand with signs handled separately. Example: "2.7"
         /// and "-4" give 2.7 × 10^-4. GetANGLE, GetDEC and GetRA repeat the same steps.
         /// </summary>
         private double GetRESOLUTION(ref string CDELT1Value, ref string CDELT1Expo)
@@ -701,11 +726,11 @@ namespace ASTROMIRA_WPF
             if (CDELT1Value.IndexOf("-") > -1)
             {
                 CDELT1Value = CDELT1Value.Replace("-", "");
-                CDELT1Result = -1 * double.Parse(CDELT1Value);
+                CDELT1Result = -1 * double.Parse(CDELT1Value, CultureInfo.InvariantCulture);
             }
             else
             {
-                CDELT1Result = double.Parse(CDELT1Value);
+                CDELT1Result = double.Parse(CDELT1Value, CultureInfo.InvariantCulture);
             }
             
             double CDELT1ExpoResult = 0;
@@ -731,11 +756,11 @@ namespace ASTROMIRA_WPF
             if (CROTA1Value.IndexOf("-") > -1)
             {
                 CROTA1Value = CROTA1Value.Replace("-", "");
-                CROTA1Result = -1 * double.Parse(CROTA1Value);
+                CROTA1Result = -1 * double.Parse(CROTA1Value, CultureInfo.InvariantCulture);
             }
             else
             {
-                CROTA1Result = double.Parse(CROTA1Value);
+                CROTA1Result = double.Parse(CROTA1Value, CultureInfo.InvariantCulture);
             }
             
             double CROTA1ExpoResult = 0;
@@ -761,11 +786,11 @@ namespace ASTROMIRA_WPF
             if (CRVAL2Value.IndexOf("-") > -1)
             {
                 CRVAL2Value = CRVAL2Value.Replace("-", "");
-                CRVAL2Result = -1 * double.Parse(CRVAL2Value);
+                CRVAL2Result = -1 * double.Parse(CRVAL2Value, CultureInfo.InvariantCulture);
             }
             else
             {
-                CRVAL2Result = double.Parse(CRVAL2Value);
+                CRVAL2Result = double.Parse(CRVAL2Value, CultureInfo.InvariantCulture);
             }
             
             double CRVAL2ExpoResult = 0;
@@ -791,11 +816,11 @@ namespace ASTROMIRA_WPF
             if (CRVAL1Value.IndexOf("-") > -1)
             {
                 CRVAL1Value = CRVAL1Value.Replace("-", "");
-                CRVAL1Result = -1 * double.Parse(CRVAL1Value);
+                CRVAL1Result = -1 * double.Parse(CRVAL1Value, CultureInfo.InvariantCulture);
             }
             else
             {
-                CRVAL1Result = double.Parse(CRVAL1Value);
+                CRVAL1Result = double.Parse(CRVAL1Value, CultureInfo.InvariantCulture);
             }
             
             double CRVAL1ExpoResult = 0;
@@ -820,6 +845,13 @@ namespace ASTROMIRA_WPF
             if (!MyTelescope.Tracking.Equals(true))
             {
                 MessageBox.Show("Please activate Tracking first");
+                return;
+            }
+
+            // Only a solve whose result was read gives coordinates to sync on.
+            if (!_astrometrySuccess)
+            {
+                MessageBox.Show("Please execute Astrometry first");
                 return;
             }
 
@@ -956,8 +988,7 @@ namespace ASTROMIRA_WPF
                 count++;
                 AstrometryBackgroundWorker.ReportProgress(count);
 
-                // Only exit code 0 counts as success; a non-zero exit keeps polling until the
-                // timeout or a cancel.
+                // Only exit code 0 counts as success; any other exit ends the run as failed.
                 if (MyAstrometryProcess.HasExited && MyAstrometryProcess.ExitCode == 0)
                 {
                     // report guards against announcing success twice for one run;
@@ -977,6 +1008,10 @@ namespace ASTROMIRA_WPF
                     // Returning here ends the worker without setting Cancel, so the completed
                     // handler reports success.
                     return;
+                }
+                if (MyAstrometryProcess.HasExited)
+                {
+                    throw new Exception("Astrometry process exited with code " + MyAstrometryProcess.ExitCode);
                 }
                 
 
@@ -1038,6 +1073,11 @@ namespace ASTROMIRA_WPF
             }
             else if (e.Cancelled)
             {
+                // On Cancel and on the three-minute timeout the solver is stopped too.
+                if (!MyAstrometryProcess.HasExited)
+                {
+                    MyAstrometryProcess.Kill();
+                }
                 if (countCancel == 0)
                 {
                     MessageBox.Show("Astrometry canceled");
@@ -1059,13 +1099,20 @@ namespace ASTROMIRA_WPF
         {
             // The path is relative to the working directory and must match the result path passed
             // in the ASPS arguments.
+            if (!File.Exists(@".\Astrometry\Result.txt"))
+            {
+                _astrometrySuccess = false;
+                MessageBox.Show("Sorry, Astrometry failed");
+                return;
+            }
             string[] resultLine = File.ReadAllLines(@".\Astrometry\Result.txt");
-            // Lines 1, 2, 5 and 6 are taken as RA degrees, Dec degrees, resolution and angle;
-            // commas are used as the decimal mark for a comma-decimal culture.
-            AstrometryRA = double.Parse(resultLine[1].Replace(".", ","));
-            AstrometryDEC = double.Parse(resultLine[2].Replace(".", ","));
-            this.labelAngle.Content = (resultLine[6]).Replace(".", ",");
-            this.labelResolution.Content = (resultLine[5]).Replace(".", ",");
+            // Lines 1, 2, 5 and 6 are taken as RA degrees, Dec degrees, resolution and angle,
+            // written with a '.' decimal point; the labels show them in the machine's culture,
+            // as DefinePointOfInterestCoordinates reads them.
+            AstrometryRA = double.Parse(resultLine[1], CultureInfo.InvariantCulture);
+            AstrometryDEC = double.Parse(resultLine[2], CultureInfo.InvariantCulture);
+            this.labelAngle.Content = double.Parse(resultLine[6], CultureInfo.InvariantCulture).ToString();
+            this.labelResolution.Content = double.Parse(resultLine[5], CultureInfo.InvariantCulture).ToString();
             
             string actualRA = utilitaireASCOM.DegreesToHMS(AstrometryRA);
             this.textBoxResRAHH.Text = actualRA.Split(':')[0];
@@ -1088,6 +1135,8 @@ namespace ASTROMIRA_WPF
             string path = System.IO.Path.Combine(fileinfo.DirectoryName, file);
             if (!File.Exists(path))
             {
+                // No result: Sync and Go to keep refusing, as before any solve.
+                _astrometrySuccess = false;
                 MessageBox.Show("Sorry, Astrometry failed");
                 return;
             }
@@ -1104,7 +1153,11 @@ namespace ASTROMIRA_WPF
             StringBuilder builder;
             // Needs at least four commas; the second and fourth are marked so that fields 0–1 and
             // 2–3 can be separated, each keeping its own inner comma.
-            if (index.Count < 4) return;
+            if (index.Count < 4)
+            {
+                _astrometrySuccess = false;
+                return;
+            }
             else
             {
                 builder = new StringBuilder(firstLine);

@@ -31,6 +31,7 @@ using System.Drawing.Drawing2D;
 using System.Windows.Documents;
 using ASCOM.Utilities;
 using System.Text.RegularExpressions;
+using System.Globalization;
 
 
 
@@ -2241,14 +2242,14 @@ namespace ASTROMIRA_WPF
             //Test if duration is within min and max values allowed by camera if interface number is 2
             if (MyCamera.InterfaceVersion == 2)
             {
-                // "." is replaced with "," before parsing, which suits a culture with a comma
-                // decimal separator. The limits are checked only for interface version 2 drivers.
-                if ((Double.Parse(textBoxDuration.Text.Replace(".", ",")) < MyCamera.ExposureMin))
+                // Parsed like _duration, with the current culture. The limits are checked only for
+                // interface version 2 drivers.
+                if ((Double.Parse(textBoxDuration.Text) < MyCamera.ExposureMin))
                 {
                     throw new Exception("Invalid duration, minimum = " + MyCamera.ExposureMin.ToString());
                 }
 
-                if ((Double.Parse(textBoxDuration.Text.Replace(".", ",")) > MyCamera.ExposureMax))
+                if ((Double.Parse(textBoxDuration.Text) > MyCamera.ExposureMax))
                 {
                     throw new Exception("Invalid duration, maximum = " + MyCamera.ExposureMax.ToString());
                 }
@@ -5584,7 +5585,7 @@ namespace ASTROMIRA_WPF
 
 
                 //stick RA value
-                string CRVAL1ValueStrick = CRVAL1Value.Split('E')[0].Replace(" ", "").Replace(".", ",");
+                string CRVAL1ValueStrick = CRVAL1Value.Split('E')[0].Replace(" ", "");
                 // The value must contain an 'E', or indexing [1] throws.
                 string CRVAL1Expo = CRVAL1Value.Split('E')[1];
 
@@ -5595,17 +5596,17 @@ namespace ASTROMIRA_WPF
 
 
                 //stick DEC value
-                string CRVAL2ValueStrick = CRVAL2Value.Split('E')[0].Replace(" ", "").Replace(".", ",");
+                string CRVAL2ValueStrick = CRVAL2Value.Split('E')[0].Replace(" ", "");
                 string CRVAL2Expo = CRVAL2Value.Split('E')[1];
 
                 double decDec = 0;
                 decDec = GetDEC(ref CRVAL2ValueStrick, ref CRVAL2Expo);
 
-                string CROTA1ValueStrick = CROTA1Value.Split('E')[0].Replace(" ", "").Replace(".", ",");
+                string CROTA1ValueStrick = CROTA1Value.Split('E')[0].Replace(" ", "");
                 string CROTA1Expo = CROTA1Value.Split('E')[1];
                 double finalAngle = Math.Round(GetANGLE(ref CROTA1ValueStrick, ref CROTA1Expo), 2);
 
-                string CDELT1ValueStrick = CDELT1Value.Split('E')[0].Replace(" ", "").Replace(".", ",");
+                string CDELT1ValueStrick = CDELT1Value.Split('E')[0].Replace(" ", "");
                 string CDELT1Expo = CDELT1Value.Split('E')[1];
                 // CDELT1 is in degrees per pixel, so multiplying by 3600 gives arcseconds per
                 // pixel. For example, 3.0E-04 gives 1.08.
@@ -5659,7 +5660,7 @@ namespace ASTROMIRA_WPF
 
         /// <summary>
         /// Parses a mantissa/exponent pair made by Astrometry(): value = mantissa × 10^exponent.
-        /// For example, "3,0" and "-4" give 0.0003. The minus sign is removed and applied by hand,
+        /// For example, "3.0" and "-4" give 0.0003. The minus sign is removed and applied by hand,
         /// and a '+' on the exponent is dropped before parsing.
         /// </summary>
         private double GetRESOLUTION(ref string CDELT1Value, ref string CDELT1Expo)
@@ -5673,11 +5674,11 @@ namespace ASTROMIRA_WPF
                 CDELT1Value = CDELT1Value.Replace("-", "");
 
                 //then multiply positive number by -1
-                coeff = (-1) * double.Parse(CDELT1Value);
+                coeff = (-1) * double.Parse(CDELT1Value, CultureInfo.InvariantCulture);
             }
             else
             {
-                coeff = double.Parse(CDELT1Value);
+                coeff = double.Parse(CDELT1Value, CultureInfo.InvariantCulture);
             }
 
 
@@ -5724,11 +5725,11 @@ namespace ASTROMIRA_WPF
                 CROTA1Value = CROTA1Value.Replace("-", "");
 
                 //then multiply positive number by -1
-                coeff = (-1) * double.Parse(CROTA1Value);
+                coeff = (-1) * double.Parse(CROTA1Value, CultureInfo.InvariantCulture);
             }
             else
             {
-                coeff = double.Parse(CROTA1Value);
+                coeff = double.Parse(CROTA1Value, CultureInfo.InvariantCulture);
             }
 
 
@@ -5774,11 +5775,11 @@ namespace ASTROMIRA_WPF
                 CRVAL2Value = CRVAL2Value.Replace("-", "");
 
                 //then multiply positive number by -1
-                coeff = (-1) * double.Parse(CRVAL2Value);
+                coeff = (-1) * double.Parse(CRVAL2Value, CultureInfo.InvariantCulture);
             }
             else
             {
-                coeff = double.Parse(CRVAL2Value);
+                coeff = double.Parse(CRVAL2Value, CultureInfo.InvariantCulture);
             }
 
 
@@ -5824,11 +5825,11 @@ namespace ASTROMIRA_WPF
                 CRVAL1Value = CRVAL1Value.Replace("-", "");
 
                 //then multiply positive number by -1
-                coeff = (-1) * double.Parse(CRVAL1Value);
+                coeff = (-1) * double.Parse(CRVAL1Value, CultureInfo.InvariantCulture);
             }
             else
             {
-                coeff = double.Parse(CRVAL1Value);
+                coeff = double.Parse(CRVAL1Value, CultureInfo.InvariantCulture);
             }
 
 
