@@ -191,6 +191,7 @@ namespace ASTROMIRA_WPF
 
         private void Window_Closing(object sender, CancelEventArgs e)
         {
+            timer1.Stop();
             MainWindow.killAutoFocusInterface();
         }
 
@@ -304,6 +305,7 @@ namespace ASTROMIRA_WPF
 
             refStarBi.StreamSource = ms;
             refStarBi.EndInit();
+            ImageCropped.Dispose();
 
             imageRefStar.Source = refStarBi;
             imageRefStar.Stretch = Stretch.Uniform;
@@ -332,6 +334,13 @@ namespace ASTROMIRA_WPF
                 return;
             }
 
+            // A running sweep keeps its mode, data and focuser moves.
+            if (backgroundWorkerFocus.IsBusy)
+            {
+                MessageBox.Show("Focus Module is busy, try to close/open the windows");
+                return;
+            }
+
             is12Steps = (bool)checkBox12steps.IsChecked;
             isBestParams = (bool)checkBoxBestParams.IsChecked;
             isAstap = (bool)checkBoxASTAP.IsChecked;
@@ -340,6 +349,10 @@ namespace ASTROMIRA_WPF
             int newFocus = MyFocuser.Position;
 
             // Cleanup
+            foreach (Bitmap bitmap in _bitmaps)
+            {
+                bitmap.Dispose();
+            }
             _bitmaps.Clear();
             _focusSteps.Clear();
             ResetAllThumbnails();
@@ -363,16 +376,6 @@ namespace ASTROMIRA_WPF
                 return;
             }
 
-            _initPosition = MyFocuser.Position;
-            // Every mode starts four increments outward from the current position. The 12-step,
-            // Best parameters and ASTAP modes then move one increment inward after each exposure.
-            // With position 10000 and step 100, the exposures are taken at 10400, 10300, and so on
-            // down to 9300.
-            newFocus = MyFocuser.Position + 4 * _lastIncrementUsed;
-            MyFocuser.Move(newFocus);
-
-            _currentstep = 0;
-
             if (!CheckRefStarCoordinates())
             {
                 MessageBox.Show("Star at field border, please select another one");
@@ -389,21 +392,25 @@ namespace ASTROMIRA_WPF
                 return;
             }
 
+            // The focuser moves only once every value has been checked.
+            _initPosition = MyFocuser.Position;
+            // Every mode starts four increments outward from the current position. The 12-step,
+            // Best parameters and ASTAP modes then move one increment inward after each exposure.
+            // With position 10000 and step 100, the exposures are taken at 10400, 10300, and so on
+            // down to 9300.
+            newFocus = MyFocuser.Position + 4 * _lastIncrementUsed;
+            MyFocuser.Move(newFocus);
+
+            _currentstep = 0;
+
             ClearAstapFolder();
 
             _astapCalled = false;
-            if (!backgroundWorkerFocus.IsBusy)
-            {
-                _isBusy = false;
-                countError = 0;
-                countCancel = 0;
-                countSuccess = 0;
-                backgroundWorkerFocus.RunWorkerAsync();
-            }
-            else
-            {
-                MessageBox.Show("Focus Module is busy, try to close/open the windows");
-            }
+            _isBusy = false;
+            countError = 0;
+            countCancel = 0;
+            countSuccess = 0;
+            backgroundWorkerFocus.RunWorkerAsync();
 
             buttonStartAutoFocus.Background = System.Windows.Media.Brushes.Lime;
             _isAcquisitionAborted = false;
@@ -485,8 +492,8 @@ namespace ASTROMIRA_WPF
 
 
         /// <summary>
-        /// Maps MaxADU to a bit depth only on exact matches. Any other value, such as 16383, falls
-        /// back to 8.
+        /// Maps MaxADU to a bit depth only on exact matches, as the main window does: 16383 or
+        /// 16384 gives 14. Any other value falls back to 8.
         /// </summary>
         private int GetBitPerSample()
         {
@@ -495,6 +502,8 @@ namespace ASTROMIRA_WPF
                 return 8;
             else if (maxADU == 4095)
                 return 12;
+            else if (maxADU == 16384 || maxADU == 16383)
+                return 14;
             else if (maxADU == 65535)
                 return 16;
             else
@@ -608,6 +617,13 @@ namespace ASTROMIRA_WPF
                     {
                         _isBusy = true;
                         _effectiveDuration = 0;
+
+                        // The focuser's Move may return while it still runs: the exposure starts
+                        // once it stands at its new position.
+                        while (MyFocuser.IsMoving)
+                        {
+                            Thread.Sleep(100);
+                        }
                         _startCaptureDateForFITHdr = System.DateTime.Now.ToUniversalTime().ToString();
 
                         MyCamera.StartExposure(_duration, true);
@@ -626,7 +642,9 @@ namespace ASTROMIRA_WPF
                             Thread.Sleep(1000);
                         }
 
-                        while (!MyCamera.ImageReady)
+                        // Stop may leave the driver with no image: the wait then ends with the
+                        // cancellation, which the next step reports.
+                        while (!MyCamera.ImageReady && !backgroundWorkerFocus.CancellationPending)
                         {
                             Thread.Sleep(1000);
                         }
@@ -730,8 +748,8 @@ namespace ASTROMIRA_WPF
                                 {
                                     _imageRGB = (int[,,])MyCamera.ImageArray;
 
-                                    // 12-bit and 16-bit colour both go through the 16-bit writer.
-                                    if (GetBitPerSample() == 16 || GetBitPerSample() == 12)
+                                    // 12, 14 and 16-bit colour all go through the 16-bit writer.
+                                    if (GetBitPerSample() == 16 || GetBitPerSample() == 14 || GetBitPerSample() == 12)
                                     {
                                         Create_FITS_RGB_Image16bits();
                                     }
@@ -745,7 +763,7 @@ namespace ASTROMIRA_WPF
                                 {
                                     _imageMono = (int[,])MyCamera.ImageArray;
 
-                                    if (GetBitPerSample() == 16 || GetBitPerSample() == 12)
+                                    if (GetBitPerSample() == 16 || GetBitPerSample() == 14 || GetBitPerSample() == 12)
                                     {
                                         Create_FITS_Mono_Image16bits();
                                     }
@@ -886,11 +904,12 @@ namespace ASTROMIRA_WPF
             int count = 0;
             while (!process.HasExited)
             {
-                // The wait is at most 300 one-second polls, about five minutes. After that 0 is
-                // returned and the process is left running. A return of 0 means no move is made on
+                // The wait is at most 300 one-second polls, about five minutes. After that the
+                // process is stopped and 0 is returned. A return of 0 means no move is made on
                 // completion.
                 if (count == 300)
                 {
+                    process.Kill();
                     return 0;
                 }
                 Thread.Sleep(1000);
@@ -1358,7 +1377,13 @@ namespace ASTROMIRA_WPF
             hdr.AddValue("YBINNING", MyCamera.BinY, "Binning factor in height");
             hdr.AddValue("XORGSUBF", 0, "Sub frame X position");
             hdr.AddValue("YORGSUBF", 0, "Sub frame Y position");
-            hdr.AddValue("EGAIN", MyCamera.ElectronsPerADU, "Electronic gain in e-/ADU");
+            try
+            {
+                hdr.AddValue("EGAIN", MyCamera.ElectronsPerADU, "Electronic gain in e-/ADU");
+            }
+            catch (Exception)
+            {
+            }
             hdr.AddValue("SWCREATE", "AstroMira  v2.0", "Imaging software ");
             hdr.AddValue("SBSTDVER", "SBFITSEXT Version 1.0", "Standard version");
             hdr.AddValue("FILTER", _filter, "Filter used to take image");
@@ -1396,7 +1421,13 @@ namespace ASTROMIRA_WPF
             hdr.AddValue("YBINNING", MyCamera.BinY, "Binning factor in height");
             hdr.AddValue("XORGSUBF", 0, "Sub frame X position");
             hdr.AddValue("YORGSUBF", 0, "Sub frame Y position");
-            hdr.AddValue("EGAIN", MyCamera.ElectronsPerADU, "Electronic gain in e-/ADU");
+            try
+            {
+                hdr.AddValue("EGAIN", MyCamera.ElectronsPerADU, "Electronic gain in e-/ADU");
+            }
+            catch (Exception)
+            {
+            }
             hdr.AddValue("SWCREATE", "AstroMira  v2.0", "Imaging software ");
             hdr.AddValue("SBSTDVER", "SBFITSEXT Version 1.0", "Standard version");
             hdr.AddValue("FILTER", _filter, "Filter used to take image");
@@ -1436,7 +1467,13 @@ namespace ASTROMIRA_WPF
             hdr.AddValue("YPIXSZ", Math.Round(MyCamera.PixelSizeY * MyCamera.BinY, 2), "Pixel height in microns (after binning)");
             hdr.AddValue("XORGSUBF", 0, "Sub frame X position");
             hdr.AddValue("YORGSUBF", 0, "Sub frame Y position");
-            hdr.AddValue("EGAIN", MyCamera.ElectronsPerADU, "Electronic gain in e-/ADU");
+            try
+            {
+                hdr.AddValue("EGAIN", MyCamera.ElectronsPerADU, "Electronic gain in e-/ADU");
+            }
+            catch (Exception)
+            {
+            }
             hdr.AddValue("SWCREATE", "AstroMira  v2.0", "Imaging software ");
             hdr.AddValue("SBSTDVER", "SBFITSEXT Version 1.0", "Standard version");
             hdr.AddValue("FILTER", _filter, "Filter used to take image");
@@ -1518,7 +1555,13 @@ namespace ASTROMIRA_WPF
             hdr.AddValue("YBINNING", MyCamera.BinY, "Binning factor in height");
             hdr.AddValue("XORGSUBF", 0, "Sub frame X position");
             hdr.AddValue("YORGSUBF", 0, "Sub frame Y position");
-            hdr.AddValue("EGAIN", MyCamera.ElectronsPerADU, "Electronic gain in e-/ADU");
+            try
+            {
+                hdr.AddValue("EGAIN", MyCamera.ElectronsPerADU, "Electronic gain in e-/ADU");
+            }
+            catch (Exception)
+            {
+            }
             hdr.AddValue("SWCREATE", "AstroMira  v2.0", "Imaging software ");
             hdr.AddValue("SBSTDVER", "SBFITSEXT Version 1.0", "Standard version");
             hdr.AddValue("FILTER", _filter, "Filter used to take image");

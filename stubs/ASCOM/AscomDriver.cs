@@ -58,6 +58,14 @@ namespace ASCOM.DriverAccess
             get { return position; }
         }
 
+        /// <summary>
+        /// Never moving: each Move has reached its position when it returns.
+        /// </summary>
+        public bool IsMoving
+        {
+            get { return false; }
+        }
+
         public void Move(int value)
         {
             position = Math.Max(0, Math.Min(MaxStep, value));
