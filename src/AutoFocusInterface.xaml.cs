@@ -624,7 +624,8 @@ namespace ASTROMIRA_WPF
                         {
                             Thread.Sleep(100);
                         }
-                        _startCaptureDateForFITHdr = System.DateTime.Now.ToUniversalTime().ToString();
+                        // FITS dates are written yyyy-mm-ddThh:mm:ss, whatever the culture.
+                        _startCaptureDateForFITHdr = System.DateTime.Now.ToUniversalTime().ToString("s");
 
                         MyCamera.StartExposure(_duration, true);
 

@@ -613,7 +613,8 @@ namespace ASTROMIRA_WPF
                         //Search date and time now for FITS Header
                         DateTime startShot = DateTime.Now;
                         startShot = startShot.ToUniversalTime();
-                        _startCaptureDateForFITHdr = startShot.ToString();
+                        // FITS dates are written yyyy-mm-ddThh:mm:ss, whatever the culture.
+                        _startCaptureDateForFITHdr = startShot.ToString("s");
 
 
                         //Send progression data to progressbar
