@@ -55,6 +55,9 @@ namespace ASTROMIRA_WPF
 
         private void Window_Closing(object sender, CancelEventArgs e)
         {
+            // The window's polling and its cooling run end with it.
+            timer1.Stop();
+            CoolerBackgroundWorker.CancelAsync();
             MainWindow.killCoolingInterface();
         }
 
@@ -96,28 +99,27 @@ namespace ASTROMIRA_WPF
 
         private void buttonStartCooling_Click(object sender, RoutedEventArgs e)
         {
+            // Only one run at a time. A click during a run leaves the fields the running loop
+            // reads as they are.
+            if (CoolerBackgroundWorker.IsBusy)
+            {
+                return;
+            }
+
             //Input verification and init cooling class
             try
             {
                 InitCoolingSettings();
+                timer1.Start();
             }catch(Exception ex)
             {
                 MessageBox.Show(ex.Message);
-                // Any invalid input also stops the live readout, and nothing in this window
-                // restarts it.
+                // Any invalid input also stops the live readout, until the next valid Start.
                 timer1.Stop();
                 return;
             }
 
-
-            // Only one run at a time. A click during a run still reloads the fields the running
-            // loop reads.
-            if (!CoolerBackgroundWorker.IsBusy)
-            {
-                CoolerBackgroundWorker.RunWorkerAsync();
-            }
-
-
+            CoolerBackgroundWorker.RunWorkerAsync();
         }
 
         private void buttonStopCooling_Click(object sender, RoutedEventArgs e)
@@ -300,6 +302,12 @@ namespace ASTROMIRA_WPF
             if (_targetTemp == _sensorTemp)
             {
                 throw new Exception("Cooling is not possible, same temperatures");
+            }
+
+            // A target above the reading would give negative iterations and no cooling step.
+            if (_targetTemp > _sensorTemp)
+            {
+                throw new Exception("Cooling is not possible, target temperature above sensor temperature");
             }
 
             try

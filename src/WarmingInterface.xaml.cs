@@ -45,6 +45,9 @@ namespace ASTROMIRA_WPF
 
     private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
     {
+      // The window's polling and its warming run end with it.
+      timer1.Stop();
+      WarmingBackgroundWorker.CancelAsync();
       this.MainWindow.killWarmingInterface();
     }
 
@@ -93,22 +96,26 @@ namespace ASTROMIRA_WPF
 
     public void LaunchWarming()
     {
+      // RunWorkerAsync throws InvalidOperationException if the worker is already running, and a
+      // running loop keeps the fields it reads.
+      if (WarmingBackgroundWorker.IsBusy)
+      {
+        return;
+      }
       try
       {
         InitWarmingSettings();
+        timer1.Start();
       }
       catch (Exception exception)
       {
         MessageBox.Show(exception.Message);
-        // When the settings are rejected, the display stops refreshing.
+        // When the settings are rejected, the display stops refreshing until the next valid
+        // Start.
         timer1.Stop();
         return;
       }
-      // RunWorkerAsync throws InvalidOperationException if the worker is already running.
-      if (!WarmingBackgroundWorker.IsBusy)
-      {
-        WarmingBackgroundWorker.RunWorkerAsync();
-      }
+      WarmingBackgroundWorker.RunWorkerAsync();
 
     }
 
