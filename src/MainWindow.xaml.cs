@@ -5929,6 +5929,8 @@ namespace ASTROMIRA_WPF
         {
             if (e.Error != null)
             {
+                // A failed flip no longer holds the capture loop, which waits while it runs.
+                _isMeridianFlipping = false;
                 if (countErrorMF == 0)
                 {
                     MessageBox.Show("Oups something went wrong...Meridian flip failed");
