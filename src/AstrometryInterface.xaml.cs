@@ -1099,13 +1099,14 @@ namespace ASTROMIRA_WPF
         {
             // The path is relative to the working directory and must match the result path passed
             // in the ASPS arguments.
-            if (!File.Exists(@".\Astrometry\Result.txt"))
+            string resultFile = @".\Astrometry\Result.txt";
+            if (!File.Exists(resultFile))
             {
                 _astrometrySuccess = false;
                 MessageBox.Show("Sorry, Astrometry failed");
                 return;
             }
-            string[] resultLine = File.ReadAllLines(@".\Astrometry\Result.txt");
+            string[] resultLine = File.ReadAllLines(resultFile);
             // Lines 1, 2, 5 and 6 are taken as RA degrees, Dec degrees, resolution and angle,
             // written with a '.' decimal point; the labels show them in the machine's culture,
             // as DefinePointOfInterestCoordinates reads them.
