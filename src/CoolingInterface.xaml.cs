@@ -3,7 +3,6 @@ using System.Threading;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
-using System.ComponentModel;
 
 //ASCOM namespaces
 using ASCOM.Utilities;

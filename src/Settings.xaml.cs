@@ -4,8 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using System.Windows.Media;
-using System.ComponentModel;
 using System.Configuration;
 using System.Linq;
 using System.Windows.Forms;
