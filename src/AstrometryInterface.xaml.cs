@@ -957,7 +957,7 @@ namespace ASTROMIRA_WPF
         
         private int[] GetCenterCoordinates(Camera myCamera)
         {
-            int[] images = new int[2];
+            int[] center = new int[2];
             
             // Binned image size is sensor pixels divided by binning, rounded to a whole pixel.
             // Example: 4656 / 2 = 2328. A BinX of zero would make this throw.
@@ -966,12 +966,12 @@ namespace ASTROMIRA_WPF
 
             // The centre index is rounded up from half the binned width; the "% 3" test picks
             // which formula applies, and both branches give the same result for odd widths
-            // divisible by 3. Example: width 3000 (not %3==0? 3000%3==0) gives (2999/2)+1 = 1500;
+            // divisible by 3. Example: width 3000, divisible by 3, gives (2999/2)+1 = 1500;
             // width 3001 gives 1501.
-            if ((x % 3) == 0) images[0] = (x - 1) / 2 + 1; else images[0] = (x / 2) + 1;
-            if ((y % 3) == 0) images[1] = (y - 1) / 2 + 1; else images[1] = (y / 2) + 1;
+            if ((x % 3) == 0) center[0] = (x - 1) / 2 + 1; else center[0] = (x / 2) + 1;
+            if ((y % 3) == 0) center[1] = (y - 1) / 2 + 1; else center[1] = (y / 2) + 1;
 
-            return images;
+            return center;
         }
 
         private void AstrometryBackgroundWorker_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
@@ -1202,13 +1202,13 @@ namespace ASTROMIRA_WPF
             builder[index[1]] = '|';
             builder[index[3]] = ';';
             string afterChange2 = builder.ToString();
-            string angleResult = afterChange2.Split('|')[0];
-            string resol = afterChange2.Split('|')[1].Split(';')[0];
+            string resol = afterChange2.Split('|')[0];
+            string angleResult = afterChange2.Split('|')[1].Split(';')[0];
 
             // The first field goes to the resolution label and the second to the angle label, and
             // DefinePointOfInterestCoordinates reads those labels by those names.
-            this.labelResolution.Content = angleResult;
-            this.labelAngle.Content = resol;
+            this.labelResolution.Content = resol;
+            this.labelAngle.Content = angleResult;
         }
 
         private void checkBoxTopMost_Checked(object sender, RoutedEventArgs e)
