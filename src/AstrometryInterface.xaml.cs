@@ -273,50 +273,50 @@ namespace ASTROMIRA_WPF
         
         private string BuildASPSCommandParameters(string imagePath)
         {
-            StringBuilder _commandParametersBuilder = new StringBuilder();
-            _commandParametersBuilder.Append("/SOLVEFILE");
-            _commandParametersBuilder.Append(" ");
+            StringBuilder commandParametersBuilder = new StringBuilder();
+            commandParametersBuilder.Append("/SOLVEFILE");
+            commandParametersBuilder.Append(" ");
             // Quoted, so a path with spaces stays one argument.
-            _commandParametersBuilder.Append("\"" + imagePath + "\"");
-            _commandParametersBuilder.Append(" ");
+            commandParametersBuilder.Append("\"" + imagePath + "\"");
+            commandParametersBuilder.Append(" ");
             string resultTextFileLocation = @".\Astrometry\Result.txt";
-            _commandParametersBuilder.Append(resultTextFileLocation);
-            _commandParametersBuilder.Append(" ");
+            commandParametersBuilder.Append(resultTextFileLocation);
+            commandParametersBuilder.Append(" ");
             // Commas become dots so the solver always receives dot-decimal numbers.
-            _commandParametersBuilder.Append(textBoxFocalLength.Text.Replace(",", ".").ToString());
-            _commandParametersBuilder.Append(" ");
-            _commandParametersBuilder.Append(textBoxPixelSizeX.Text.Replace(",", ".").ToString());
-            _commandParametersBuilder.Append(" ");
+            commandParametersBuilder.Append(textBoxFocalLength.Text.Replace(",", ".").ToString());
+            commandParametersBuilder.Append(" ");
+            commandParametersBuilder.Append(textBoxPixelSizeX.Text.Replace(",", ".").ToString());
+            commandParametersBuilder.Append(" ");
             // Mount RA in hours is turned into degrees, as the solver takes it, and Dec is in
             // degrees; both are rounded to two decimals as a search hint.
-            _commandParametersBuilder.Append(Math.Round(MyTelescope.RightAscension * 15, 2).ToString().Replace(",", ".").ToString());
-            _commandParametersBuilder.Append(" ");
-            _commandParametersBuilder.Append(Math.Round(MyTelescope.Declination, 2).ToString().Replace(",", ".").ToString());
-            _commandParametersBuilder.Append(" ");
-            _commandParametersBuilder.Append("5.0");
+            commandParametersBuilder.Append(Math.Round(MyTelescope.RightAscension * 15, 2).ToString().Replace(",", ".").ToString());
+            commandParametersBuilder.Append(" ");
+            commandParametersBuilder.Append(Math.Round(MyTelescope.Declination, 2).ToString().Replace(",", ".").ToString());
+            commandParametersBuilder.Append(" ");
+            commandParametersBuilder.Append("5.0");
             
-            string readyToBuildCommand = _commandParametersBuilder.ToString();
+            string readyToBuildCommand = commandParametersBuilder.ToString();
             return readyToBuildCommand;
         }
         
         private string BuildASPSCommandParametersBlindSolving(string imagePath)
         {
-            StringBuilder _commandParametersBuilder = new StringBuilder();
-            _commandParametersBuilder.Append("/SOLVEFILE");
-            _commandParametersBuilder.Append(" ");
+            StringBuilder commandParametersBuilder = new StringBuilder();
+            commandParametersBuilder.Append("/SOLVEFILE");
+            commandParametersBuilder.Append(" ");
             // Quoted, so a path with spaces stays one argument.
-            _commandParametersBuilder.Append("\"" + imagePath + "\"");
-            _commandParametersBuilder.Append(" ");
+            commandParametersBuilder.Append("\"" + imagePath + "\"");
+            commandParametersBuilder.Append(" ");
             string resultTextFileLocation = @".\Astrometry\Result.txt";
-            _commandParametersBuilder.Append(resultTextFileLocation);
-            _commandParametersBuilder.Append(" ");
-            _commandParametersBuilder.Append(textBoxFocalLength.Text.Replace(",",".").ToString());
-            _commandParametersBuilder.Append(" ");
-            _commandParametersBuilder.Append(textBoxPixelSizeX.Text.Replace(",", ".").ToString());
-            _commandParametersBuilder.Append(" ");
-            _commandParametersBuilder.Append("3");
+            commandParametersBuilder.Append(resultTextFileLocation);
+            commandParametersBuilder.Append(" ");
+            commandParametersBuilder.Append(textBoxFocalLength.Text.Replace(",",".").ToString());
+            commandParametersBuilder.Append(" ");
+            commandParametersBuilder.Append(textBoxPixelSizeX.Text.Replace(",", ".").ToString());
+            commandParametersBuilder.Append(" ");
+            commandParametersBuilder.Append("3");
             
-            string readyToBuildCommand = _commandParametersBuilder.ToString();
+            string readyToBuildCommand = commandParametersBuilder.ToString();
             return readyToBuildCommand;
         }
         
@@ -482,24 +482,24 @@ namespace ASTROMIRA_WPF
         {
             string[] coordinates = ConvertCoordInRadians();
             
-            StringBuilder _commandParametersBuilder = new StringBuilder();
-            _commandParametersBuilder.Append(coordinates[0]); //RA
-            _commandParametersBuilder.Append(",");
-            _commandParametersBuilder.Append(coordinates[1]); //Dec
-            _commandParametersBuilder.Append(",");
-            _commandParametersBuilder.Append(coordinates[2]); //FovX
-            _commandParametersBuilder.Append(",");
-            _commandParametersBuilder.Append(coordinates[3]); //FovY
-            _commandParametersBuilder.Append(",");
+            StringBuilder commandParametersBuilder = new StringBuilder();
+            commandParametersBuilder.Append(coordinates[0]); //RA
+            commandParametersBuilder.Append(",");
+            commandParametersBuilder.Append(coordinates[1]); //Dec
+            commandParametersBuilder.Append(",");
+            commandParametersBuilder.Append(coordinates[2]); //FovX
+            commandParametersBuilder.Append(",");
+            commandParametersBuilder.Append(coordinates[3]); //FovY
+            commandParametersBuilder.Append(",");
             // The order RA, Dec, FovX, FovY, sources, image path, flag is positional; changing it
             // changes what the solver reads.
-            _commandParametersBuilder.Append("999"); //MaxSources
-            _commandParametersBuilder.Append(",");
-            _commandParametersBuilder.Append(currentImage);
-            _commandParametersBuilder.Append(",");
-            _commandParametersBuilder.Append("0"); //water image
+            commandParametersBuilder.Append("999"); //MaxSources
+            commandParametersBuilder.Append(",");
+            commandParametersBuilder.Append(currentImage);
+            commandParametersBuilder.Append(",");
+            commandParametersBuilder.Append("0"); //water image
             
-            string readyToBuildCommand = _commandParametersBuilder.ToString();
+            string readyToBuildCommand = commandParametersBuilder.ToString();
             
             return readyToBuildCommand;
         }
@@ -598,12 +598,12 @@ namespace ASTROMIRA_WPF
         
         private string BuildASTAPCommandParameters(string currentImage)
         {
-            StringBuilder _commandParametersBuilder = new StringBuilder();
+            StringBuilder commandParametersBuilder = new StringBuilder();
             //all arguments are optional and can be combined.
-            _commandParametersBuilder.Append(" ");
-            _commandParametersBuilder.Append("-f");
-            _commandParametersBuilder.Append(" ");
-            _commandParametersBuilder.Append("\"" + currentImage + "\"");
+            commandParametersBuilder.Append(" ");
+            commandParametersBuilder.Append("-f");
+            commandParametersBuilder.Append(" ");
+            commandParametersBuilder.Append("\"" + currentImage + "\"");
 
             if (_correctlyCalculated)
             {
@@ -614,13 +614,13 @@ namespace ASTROMIRA_WPF
                 // 0.833 degrees, diagonal 1.50.
                 double FOV = Math.Round(Math.Sqrt(Math.Pow(FOV_X, 2.0) + Math.Pow(FOV_Y, 2.0)), 2);
 
-                _commandParametersBuilder.Append(" ");
-                _commandParametersBuilder.Append("-fov");
-                _commandParametersBuilder.Append(" ");
-                _commandParametersBuilder.Append(FOV.ToString(CultureInfo.InvariantCulture));
+                commandParametersBuilder.Append(" ");
+                commandParametersBuilder.Append("-fov");
+                commandParametersBuilder.Append(" ");
+                commandParametersBuilder.Append(FOV.ToString(CultureInfo.InvariantCulture));
             }
 
-            string readyToBuildCommand = _commandParametersBuilder.ToString();
+            string readyToBuildCommand = commandParametersBuilder.ToString();
 
             return readyToBuildCommand;
         }

@@ -1301,13 +1301,13 @@ namespace ASTROMIRA_WPF
         {
             //Starts capturing
 
-            double _settlePixels = 2;
-            double _settleTime = 10;
-            double _settleTimeout = 100;
+            double settlePixels = 2;
+            double settleTime = 10;
+            double settleTimeout = 100;
 
             g.Connect();
 
-            g.Guide(_settlePixels, _settleTime, _settleTimeout);
+            g.Guide(settlePixels, settleTime, settleTimeout);
 
 
 
@@ -2545,16 +2545,16 @@ namespace ASTROMIRA_WPF
         private string Get_FILTER_For_Hdr()
         {
             // When no wheel is connected, the FILTER header keyword gets this fixed text.
-            string _Filter = "clear/Default";
+            string filter = "clear/Default";
             if (MyFilterWheel != null)
             {
                 if (MyFilterWheel.Connected)
                 {
-                    _Filter = MyFilterWheel.Names[MyFilterWheel.Position];
+                    filter = MyFilterWheel.Names[MyFilterWheel.Position];
                 }
 
             }
-            return _Filter;
+            return filter;
 
         }
 
@@ -4961,18 +4961,18 @@ namespace ASTROMIRA_WPF
 
             string[] filterList = MyFilterWheel.Names;
 
-            int test;
+            int newPosition;
 
             // Stepping wraps around. Next from the last slot goes to 0, and previous from 0 goes
             // to the last slot.
             if (actualPosition + i > (filterList.Length - 1))
-            { test = 0; }
+            { newPosition = 0; }
             else if (actualPosition + i < 0)
-            { test = filterList.Length - 1; }
+            { newPosition = filterList.Length - 1; }
             else
-            { test = actualPosition + i; }
+            { newPosition = actualPosition + i; }
 
-            MyFilterWheel.Position = (short)test;
+            MyFilterWheel.Position = (short)newPosition;
             // ASCOM reports -1 while the wheel is moving. This loop spins on the UI thread until a
             // real slot comes back, so the label change is not drawn while it waits.
             while (MyFilterWheel.Position == -1)
@@ -5522,18 +5522,18 @@ namespace ASTROMIRA_WPF
             process.Start();
 
             ////Wait until plate solving exits
-            int min = 0;
+            int seconds = 0;
             while (!process.HasExited)
             {
                 // Gives the solver 30 one-second polls. After that the process is left running and
                 // no sync happens.
-                if (min == 30)
+                if (seconds == 30)
                 {
                     break;
                 }
 
                 Thread.Sleep(1000);
-                min++;
+                seconds++;
             }
 
             // Only exit code 0 counts as a successful solve. The solution is then read from a .wcs

@@ -198,11 +198,11 @@ namespace ASTROMIRA_WPF
             MyCamera.SetCCDTemperature = _setPoint;
             // Convert.ToInt32 rounds to the nearest integer, so the label shows the setpoint
             // rounded.
-            int progressPercentage = Convert.ToInt32(_setPoint);
+            int setPointInt = Convert.ToInt32(_setPoint);
             _isWarming = true;
 
             // notification de progression
-            WarmingBackgroundWorker.ReportProgress(progressPercentage);
+            WarmingBackgroundWorker.ReportProgress(setPointInt);
 
             // attente de l'atteinte du palier de température
             while (_setPoint - System.Math.Round(MyCamera.CCDTemperature, 2) > 0.2)
@@ -229,16 +229,16 @@ namespace ASTROMIRA_WPF
             }
             _countToEscape = 0;
             // wait for the pause duration
-            int cpt = 0;
-            int calcul = 0;
+            int sec = 0;
+            int ms = 0;
             // The condition is <=, so a 30 s pause (30000 ms) sleeps 31 times, about 31 s.
-            while (calcul <= _pause)
+            while (ms <= _pause)
             {
               // notification stabilizing
               WarmingBackgroundWorker.ReportProgress(777);
               Thread.Sleep(1000);
-              cpt = cpt + 1;
-              calcul = 1000 * cpt;
+              sec = sec + 1;
+              ms = 1000 * sec;
             }
             _currentStep = _currentStep + 1;
             _isWarming = false;

@@ -167,9 +167,9 @@ namespace ASTROMIRA_WPF
         {
             // Works on the magnitude and adds the sign back to the degrees only, so -12.5 gives
             // {"-12","30","0"}.
-            double sign = Math.Abs(dec);
-            double deg = Math.Floor(sign);
-            double dFrac = sign - deg;
+            double absDec = Math.Abs(dec);
+            double deg = Math.Floor(absDec);
+            double dFrac = absDec - deg;
             // Total arcseconds of the fractional part, truncated; 0.5083 gives 1829, which splits
             // into 30 min and 29 sec.
             int sMax = (int)Math.Floor(3600 * dFrac);
