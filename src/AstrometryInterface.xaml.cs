@@ -283,15 +283,15 @@ namespace ASTROMIRA_WPF
             commandParametersBuilder.Append(resultTextFileLocation);
             commandParametersBuilder.Append(" ");
             // Commas become dots so the solver always receives dot-decimal numbers.
-            commandParametersBuilder.Append(textBoxFocalLength.Text.Replace(",", ".").ToString());
+            commandParametersBuilder.Append(textBoxFocalLength.Text.Replace(",", "."));
             commandParametersBuilder.Append(" ");
-            commandParametersBuilder.Append(textBoxPixelSizeX.Text.Replace(",", ".").ToString());
+            commandParametersBuilder.Append(textBoxPixelSizeX.Text.Replace(",", "."));
             commandParametersBuilder.Append(" ");
             // Mount RA in hours is turned into degrees, as the solver takes it, and Dec is in
             // degrees; both are rounded to two decimals as a search hint.
-            commandParametersBuilder.Append(Math.Round(MyTelescope.RightAscension * 15, 2).ToString().Replace(",", ".").ToString());
+            commandParametersBuilder.Append(Math.Round(MyTelescope.RightAscension * 15, 2).ToString().Replace(",", "."));
             commandParametersBuilder.Append(" ");
-            commandParametersBuilder.Append(Math.Round(MyTelescope.Declination, 2).ToString().Replace(",", ".").ToString());
+            commandParametersBuilder.Append(Math.Round(MyTelescope.Declination, 2).ToString().Replace(",", "."));
             commandParametersBuilder.Append(" ");
             commandParametersBuilder.Append("5.0");
             
@@ -310,9 +310,9 @@ namespace ASTROMIRA_WPF
             string resultTextFileLocation = @".\Astrometry\Result.txt";
             commandParametersBuilder.Append(resultTextFileLocation);
             commandParametersBuilder.Append(" ");
-            commandParametersBuilder.Append(textBoxFocalLength.Text.Replace(",",".").ToString());
+            commandParametersBuilder.Append(textBoxFocalLength.Text.Replace(",","."));
             commandParametersBuilder.Append(" ");
-            commandParametersBuilder.Append(textBoxPixelSizeX.Text.Replace(",", ".").ToString());
+            commandParametersBuilder.Append(textBoxPixelSizeX.Text.Replace(",", "."));
             commandParametersBuilder.Append(" ");
             commandParametersBuilder.Append("3");
             

@@ -630,11 +630,10 @@ namespace ASTROMIRA_WPF
                         MyCamera.StartExposure(_duration, true);
 
                         int j = 0;
-                        int exposureDuration = int.Parse(Math.Round(1.0 * _duration).ToString());
                         // Sleeps whole seconds for the requested duration and stops early when
                         // Stop sets _isAcquisitionAborted. The poll below then waits in one-second
                         // ticks for ImageReady.
-                        for (j = 0; j < exposureDuration; j++)
+                        for (j = 0; j < _duration; j++)
                         {
                             if (_isAcquisitionAborted)
                             {
@@ -690,9 +689,9 @@ namespace ASTROMIRA_WPF
                                     // rely on exactly one FocusStep being added per exposure,
                                     // which only happens for the Color, Monochrome and RGGB sensor
                                     // types.
-                                    isBlackPixelIncreased = _focusSteps[_currentstep]._blackPixel > _focusSteps[_currentstep - 1]._blackPixel ? true : false;
-                                    isVarianceIncreased = _focusSteps[_currentstep]._variance > _focusSteps[_currentstep - 1]._variance ? true : false;
-                                    isWhitePixelDecreased = _focusSteps[_currentstep]._whitePixel < _focusSteps[_currentstep - 1]._whitePixel ? true : false;
+                                    isBlackPixelIncreased = _focusSteps[_currentstep]._blackPixel > _focusSteps[_currentstep - 1]._blackPixel;
+                                    isVarianceIncreased = _focusSteps[_currentstep]._variance > _focusSteps[_currentstep - 1]._variance;
+                                    isWhitePixelDecreased = _focusSteps[_currentstep]._whitePixel < _focusSteps[_currentstep - 1]._whitePixel;
 
                                     // If any measure got worse than the previous exposure, the
                                     // focuser keeps going the same way by the same increment.
@@ -711,11 +710,9 @@ namespace ASTROMIRA_WPF
                                     }
                                     else
                                     {
-                                        // The division is integer division before the cast, so
-                                        // Math.Round has nothing to round. Starting from 100 the
-                                        // increments run 50, 25, 12, 6, 3, 1, and the loop stops
-                                        // at 1.
-                                        int newIncrement = (int)Math.Round((double)(_lastIncrementUsed / 2));
+                                        // Integer division: starting from 100 the increments
+                                        // run 50, 25, 12, 6, 3, 1, and the loop stops at 1.
+                                        int newIncrement = _lastIncrementUsed / 2;
                                         _lastIncrementUsed = newIncrement;
                                         SwitchAndMove(newIncrement);
 
@@ -1601,7 +1598,7 @@ namespace ASTROMIRA_WPF
                     // Scales the raw value to 0..255 over the full range of the bit depth. A
                     // 16-bit value of 32768 gives round(255 * 32768 / 65535) = 128.
                     var pixVal = System.Math.Round(255.0 * _imageMono[x, y] / ((System.Math.Pow(2, bitPerSample)) - 1), 0);
-                    _bitmaps[p].SetPixel(x - ROIX1, y - ROIY1, System.Drawing.Color.FromArgb(int.Parse(pixVal.ToString()), int.Parse(pixVal.ToString()), int.Parse(pixVal.ToString())));
+                    _bitmaps[p].SetPixel(x - ROIX1, y - ROIY1, System.Drawing.Color.FromArgb((int)pixVal, (int)pixVal, (int)pixVal));
                 }
             }
             DisplayThumbail(p, _bitmaps[p], fs);

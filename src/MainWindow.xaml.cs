@@ -2565,7 +2565,7 @@ namespace ASTROMIRA_WPF
                 // Only 16-bit data is stored shifted by 32768. Every other depth needs no offset.
                 return 32768;
             }
-            return ((int)0);
+            return 0;
         }
 
         //----------------------Generate names for FITS or TIFF--------------------------------------------         
@@ -2582,11 +2582,11 @@ namespace ASTROMIRA_WPF
 
 
             curYear = DateTime.Now.Year.ToString();
-            curMonth = int.Parse(DateTime.Now.Month.ToString()) < 10 ? "0" + DateTime.Now.Month.ToString() : DateTime.Now.Month.ToString();
-            curDay = int.Parse(DateTime.Now.Day.ToString()) < 10 ? "0" + DateTime.Now.Day.ToString() : DateTime.Now.Day.ToString();
-            curHour = int.Parse(DateTime.Now.Hour.ToString()) < 10 ? "0" + DateTime.Now.Hour.ToString() : DateTime.Now.Hour.ToString();
-            curMin = int.Parse(DateTime.Now.Minute.ToString()) < 10 ? "0" + DateTime.Now.Minute.ToString() : DateTime.Now.Minute.ToString();
-            curSec = int.Parse(DateTime.Now.Second.ToString()) < 10 ? "0" + DateTime.Now.Second.ToString() : DateTime.Now.Second.ToString(); ;
+            curMonth = DateTime.Now.Month < 10 ? "0" + DateTime.Now.Month.ToString() : DateTime.Now.Month.ToString();
+            curDay = DateTime.Now.Day < 10 ? "0" + DateTime.Now.Day.ToString() : DateTime.Now.Day.ToString();
+            curHour = DateTime.Now.Hour < 10 ? "0" + DateTime.Now.Hour.ToString() : DateTime.Now.Hour.ToString();
+            curMin = DateTime.Now.Minute < 10 ? "0" + DateTime.Now.Minute.ToString() : DateTime.Now.Minute.ToString();
+            curSec = DateTime.Now.Second < 10 ? "0" + DateTime.Now.Second.ToString() : DateTime.Now.Second.ToString();
 
             string temp = "tempUnKnwn";
             try
@@ -2647,11 +2647,11 @@ namespace ASTROMIRA_WPF
 
 
             curYear = DateTime.Now.Year.ToString();
-            curMonth = int.Parse(DateTime.Now.Month.ToString()) < 10 ? "0" + DateTime.Now.Month.ToString() : DateTime.Now.Month.ToString();
-            curDay = int.Parse(DateTime.Now.Day.ToString()) < 10 ? "0" + DateTime.Now.Day.ToString() : DateTime.Now.Day.ToString();
-            curHour = int.Parse(DateTime.Now.Hour.ToString()) < 10 ? "0" + DateTime.Now.Hour.ToString() : DateTime.Now.Hour.ToString();
-            curMin = int.Parse(DateTime.Now.Minute.ToString()) < 10 ? "0" + DateTime.Now.Minute.ToString() : DateTime.Now.Minute.ToString();
-            curSec = int.Parse(DateTime.Now.Second.ToString()) < 10 ? "0" + DateTime.Now.Second.ToString() : DateTime.Now.Second.ToString(); ;
+            curMonth = DateTime.Now.Month < 10 ? "0" + DateTime.Now.Month.ToString() : DateTime.Now.Month.ToString();
+            curDay = DateTime.Now.Day < 10 ? "0" + DateTime.Now.Day.ToString() : DateTime.Now.Day.ToString();
+            curHour = DateTime.Now.Hour < 10 ? "0" + DateTime.Now.Hour.ToString() : DateTime.Now.Hour.ToString();
+            curMin = DateTime.Now.Minute < 10 ? "0" + DateTime.Now.Minute.ToString() : DateTime.Now.Minute.ToString();
+            curSec = DateTime.Now.Second < 10 ? "0" + DateTime.Now.Second.ToString() : DateTime.Now.Second.ToString();
 
             string temp = "tempUnKnwn";
             try
@@ -3147,7 +3147,7 @@ namespace ASTROMIRA_WPF
             hdr.AddValue("BZERO", 32768d, "offset data range to that of unsigned short");
 
             //BSCALE is default scaling factor
-            hdr.AddValue("BSCALE", (int)1, "default scaling factor");
+            hdr.AddValue("BSCALE", 1, "default scaling factor");
 
             hdr.AddValue("OBJECT", (string.IsNullOrWhiteSpace(_objectName)) ? "ukn" : _objectName, "observed object");
 
@@ -3164,13 +3164,13 @@ namespace ASTROMIRA_WPF
 
             hdr.AddValue("YPIXSZ", Math.Round(MyCamera.PixelSizeY * MyCamera.BinY, 2), "Pixel height in microns (after binning)");
 
-            hdr.AddValue("XBINNING", (int)MyCamera.BinX, "Binning factor in width");
+            hdr.AddValue("XBINNING", MyCamera.BinX, "Binning factor in width");
 
-            hdr.AddValue("YBINNING", (int)MyCamera.BinY, "Binning factor in height");
+            hdr.AddValue("YBINNING", MyCamera.BinY, "Binning factor in height");
 
-            hdr.AddValue("XORGSUBF", (int)0, "Sub frame X position");
+            hdr.AddValue("XORGSUBF", 0, "Sub frame X position");
 
-            hdr.AddValue("YORGSUBF", (int)0, "Sub frame Y position");
+            hdr.AddValue("YORGSUBF", 0, "Sub frame Y position");
             try
             {
                 hdr.AddValue("EGAIN", MyCamera.ElectronsPerADU, "Electronic gain in e-/ADU");
@@ -3186,7 +3186,7 @@ namespace ASTROMIRA_WPF
 
             hdr.AddValue("FILTER", Get_FILTER_For_Hdr(), "Filter used to take image");
 
-            hdr.AddValue("SNAPSHOT", (int)1, "Number of images combined");
+            hdr.AddValue("SNAPSHOT", 1, "Number of images combined");
 
             hdr.AddValue("SET-TEMP", (MyCamera.CCDTemperature), "The setpoint of the cooling in C");
 
@@ -3219,7 +3219,7 @@ namespace ASTROMIRA_WPF
             hdr.AddValue("BZERO", (0d), "offset data range to that of unsigned short");
 
             //BSCALE is default scaling factor
-            hdr.AddValue("BSCALE", (int)1, "default scaling factor");
+            hdr.AddValue("BSCALE", 1, "default scaling factor");
 
             hdr.AddValue("OBJECT", (string.IsNullOrWhiteSpace(_objectName)) ? "ukn" : _objectName, "observed object");
 
@@ -3236,13 +3236,13 @@ namespace ASTROMIRA_WPF
 
             hdr.AddValue("YPIXSZ", Math.Round(MyCamera.PixelSizeY * MyCamera.BinY, 2), "Pixel height in microns (after binning)");
 
-            hdr.AddValue("XBINNING", (int)MyCamera.BinX, "Binning factor in width");
+            hdr.AddValue("XBINNING", MyCamera.BinX, "Binning factor in width");
 
-            hdr.AddValue("YBINNING", (int)MyCamera.BinY, "Binning factor in height");
+            hdr.AddValue("YBINNING", MyCamera.BinY, "Binning factor in height");
 
-            hdr.AddValue("XORGSUBF", (int)0, "Sub frame X position");
+            hdr.AddValue("XORGSUBF", 0, "Sub frame X position");
 
-            hdr.AddValue("YORGSUBF", (int)0, "Sub frame Y position");
+            hdr.AddValue("YORGSUBF", 0, "Sub frame Y position");
 
             try
             {
@@ -3259,7 +3259,7 @@ namespace ASTROMIRA_WPF
 
             hdr.AddValue("FILTER", Get_FILTER_For_Hdr(), "Filter used to take image");
 
-            hdr.AddValue("SNAPSHOT", (int)1, "Number of images combined");
+            hdr.AddValue("SNAPSHOT", 1, "Number of images combined");
 
             hdr.AddValue("SET-TEMP", (MyCamera.CCDTemperature), "The setpoint of the cooling in C");
 
@@ -3295,7 +3295,7 @@ namespace ASTROMIRA_WPF
             hdr.AddValue("BZERO", (0d), "offset data range to that of unsigned short");
 
             //BSCALE is default scaling factor
-            hdr.AddValue("BSCALE", (int)1, "default scaling factor");
+            hdr.AddValue("BSCALE", 1, "default scaling factor");
 
             hdr.AddValue("OBJECT", (string.IsNullOrWhiteSpace(_objectName)) ? "ukn" : _objectName, "observed object");
 
@@ -3317,9 +3317,9 @@ namespace ASTROMIRA_WPF
 
             hdr.AddValue("YPIXSZ", Math.Round(MyCamera.PixelSizeY * MyCamera.BinY, 2), "Pixel height in microns (after binning)");
 
-            hdr.AddValue("XORGSUBF", (int)0, "Sub frame X position");
+            hdr.AddValue("XORGSUBF", 0, "Sub frame X position");
 
-            hdr.AddValue("YORGSUBF", (int)0, "Sub frame Y position");
+            hdr.AddValue("YORGSUBF", 0, "Sub frame Y position");
 
             try
             {
@@ -3336,7 +3336,7 @@ namespace ASTROMIRA_WPF
 
             hdr.AddValue("FILTER", Get_FILTER_For_Hdr(), "Filter used to take image");
 
-            hdr.AddValue("SNAPSHOT", (int)1, "Number of images combined");
+            hdr.AddValue("SNAPSHOT", 1, "Number of images combined");
 
             hdr.AddValue("SET-TEMP", (MyCamera.CCDTemperature), "The setpoint of the cooling in C");
 
@@ -3373,7 +3373,7 @@ namespace ASTROMIRA_WPF
             hdr.AddValue("BZERO", 32768d, "offset data range to that of unsigned short");
 
             //BSCALE is default scaling factor
-            hdr.AddValue("BSCALE", (int)1, "default scaling factor");
+            hdr.AddValue("BSCALE", 1, "default scaling factor");
 
             hdr.AddValue("OBJECT", (string.IsNullOrWhiteSpace(_objectName)) ? "ukn" : _objectName, "observed object");
 
@@ -3390,13 +3390,13 @@ namespace ASTROMIRA_WPF
 
             hdr.AddValue("YPIXSZ", Math.Round(MyCamera.PixelSizeY * MyCamera.BinY, 2), "Pixel height in microns (after binning)");
 
-            hdr.AddValue("XBINNING", (int)MyCamera.BinX, "Binning factor in width");
+            hdr.AddValue("XBINNING", MyCamera.BinX, "Binning factor in width");
 
-            hdr.AddValue("YBINNING", (int)MyCamera.BinY, "Binning factor in height");
+            hdr.AddValue("YBINNING", MyCamera.BinY, "Binning factor in height");
 
-            hdr.AddValue("XORGSUBF", (int)0, "Sub frame X position");
+            hdr.AddValue("XORGSUBF", 0, "Sub frame X position");
 
-            hdr.AddValue("YORGSUBF", (int)0, "Sub frame Y position");
+            hdr.AddValue("YORGSUBF", 0, "Sub frame Y position");
 
             try
             {
@@ -3414,7 +3414,7 @@ namespace ASTROMIRA_WPF
 
             hdr.AddValue("FILTER", Get_FILTER_For_Hdr(), "Filter used to take image");
 
-            hdr.AddValue("SNAPSHOT", (int)1, "Number of images combined");
+            hdr.AddValue("SNAPSHOT", 1, "Number of images combined");
 
             hdr.AddValue("SET-TEMP", (MyCamera.CCDTemperature), "The setpoint of the cooling in C");
 
@@ -3454,7 +3454,7 @@ namespace ASTROMIRA_WPF
             hdr.AddValue("BZERO", 32768d, "offset data range to that of unsigned short");
 
             //BSCALE is default scaling factor
-            hdr.AddValue("BSCALE", (int)1, "default scaling factor");
+            hdr.AddValue("BSCALE", 1, "default scaling factor");
 
             hdr.AddValue("OBJECT", (string.IsNullOrWhiteSpace(_objectName)) ? "ukn" : _objectName, "observed object");
 
@@ -3471,13 +3471,13 @@ namespace ASTROMIRA_WPF
 
             hdr.AddValue("YPIXSZ", Math.Round(MyCamera.PixelSizeY * MyCamera.BinY, 2), "Pixel height in microns (after binning)");
 
-            hdr.AddValue("XBINNING", (int)MyCamera.BinX, "Binning factor in width");
+            hdr.AddValue("XBINNING", MyCamera.BinX, "Binning factor in width");
 
-            hdr.AddValue("YBINNING", (int)MyCamera.BinY, "Binning factor in height");
+            hdr.AddValue("YBINNING", MyCamera.BinY, "Binning factor in height");
 
-            hdr.AddValue("XORGSUBF", (int)0, "Sub frame X position");
+            hdr.AddValue("XORGSUBF", 0, "Sub frame X position");
 
-            hdr.AddValue("YORGSUBF", (int)0, "Sub frame Y position");
+            hdr.AddValue("YORGSUBF", 0, "Sub frame Y position");
 
             try
             {
@@ -3496,7 +3496,7 @@ namespace ASTROMIRA_WPF
 
             hdr.AddValue("FILTER", Get_FILTER_For_Hdr(), "Filter used to take image");
 
-            hdr.AddValue("SNAPSHOT", (int)1, "Number of images combined");
+            hdr.AddValue("SNAPSHOT", 1, "Number of images combined");
 
             hdr.AddValue("SET-TEMP", (MyCamera.CCDTemperature), "The setpoint of the cooling in C");
 
