@@ -295,8 +295,7 @@ namespace ASTROMIRA_WPF
             commandParametersBuilder.Append(" ");
             commandParametersBuilder.Append("5.0");
             
-            string readyToBuildCommand = commandParametersBuilder.ToString();
-            return readyToBuildCommand;
+            return commandParametersBuilder.ToString();
         }
         
         private string BuildASPSCommandParametersBlindSolving(string imagePath)
@@ -316,8 +315,7 @@ namespace ASTROMIRA_WPF
             commandParametersBuilder.Append(" ");
             commandParametersBuilder.Append("3");
             
-            string readyToBuildCommand = commandParametersBuilder.ToString();
-            return readyToBuildCommand;
+            return commandParametersBuilder.ToString();
         }
         
         private void buttonCancel_Click(object sender, RoutedEventArgs e)
@@ -499,9 +497,7 @@ namespace ASTROMIRA_WPF
             commandParametersBuilder.Append(",");
             commandParametersBuilder.Append("0"); //water image
             
-            string readyToBuildCommand = commandParametersBuilder.ToString();
-            
-            return readyToBuildCommand;
+            return commandParametersBuilder.ToString();
         }
         
         private string[] ConvertCoordInRadians()
@@ -620,9 +616,7 @@ namespace ASTROMIRA_WPF
                 commandParametersBuilder.Append(FOV.ToString(CultureInfo.InvariantCulture));
             }
 
-            string readyToBuildCommand = commandParametersBuilder.ToString();
-
-            return readyToBuildCommand;
+            return commandParametersBuilder.ToString();
         }
         
         private void DisplayCoordsAstrometryFromASTAP()
@@ -670,28 +664,20 @@ namespace ASTROMIRA_WPF
             // machine's culture.
             string CRVAL1Value = CRVAL1.Split('E')[0].Replace(" ", "");
             string CRVAL1Expo = CRVAL1.Split('E')[1];
-            double RA = 0;
-            
-            RA = GetRA(ref CRVAL1Value, ref CRVAL1Expo);
+            double RA = GetRA(ref CRVAL1Value, ref CRVAL1Expo);
             
             string CRVAL2Value = CRVAL2.Split('E')[0].Replace(" ", "");
             string CRVAL2Expo = CRVAL2.Split('E')[1];
-            double DEC = 0;
-            
-            DEC = GetDEC(ref CRVAL2Value, ref CRVAL2Expo);
+            double DEC = GetDEC(ref CRVAL2Value, ref CRVAL2Expo);
             
             string CROTA1Value = CROTA1.Split('E')[0].Replace(" ", "");
             string CROTA1Expo = CROTA1.Split('E')[1];
-            double ANGLE = 0;
-            
-            ANGLE = GetANGLE(ref CROTA1Value, ref CROTA1Expo);
+            double ANGLE = GetANGLE(ref CROTA1Value, ref CROTA1Expo);
             ANGLE = Math.Round(ANGLE, 2);
             
             string CDELT1Value = CDELT1.Split('E')[0].Replace(" ", "");
             string CDELT1Expo = CDELT1.Split('E')[1];
-            double RESOLUTION = 0;
-            
-            RESOLUTION = GetRESOLUTION(ref CDELT1Value, ref CDELT1Expo);
+            double RESOLUTION = GetRESOLUTION(ref CDELT1Value, ref CDELT1Expo);
             // CDELT1 is in degrees per pixel; times 3600 gives arcsec per pixel. Example: 2.7E-4
             // deg = 0.972".
             RESOLUTION = Math.Round((RESOLUTION * 3600), 4);
@@ -950,9 +936,7 @@ namespace ASTROMIRA_WPF
             RAdegrees = RAdegrees + DiffRA;
             
             // Converted back to hours, which SlewToCoordinates expects.
-            double RAtoReturn = utilitaireASCOM.HMSToHours(utilitaireASCOM.DegreesToHMS(RAdegrees));
-            
-            RA = RAtoReturn;
+            RA = utilitaireASCOM.HMSToHours(utilitaireASCOM.DegreesToHMS(RAdegrees));
         }
         
         private int[] GetCenterCoordinates(Camera myCamera)

@@ -4491,8 +4491,7 @@ namespace ASTROMIRA_WPF
 
         private int[,] CreateIntImageMono16bitsFromRealFits()
         {
-            Fits fitsFile = new Fits();
-            fitsFile = new Fits("C:\\MIRA\\Images\\Astrometry\\MIRA.FITS");
+            Fits fitsFile = new Fits("C:\\MIRA\\Images\\Astrometry\\MIRA.FITS");
 
             Array[] array = (Array[])fitsFile.GetHDU(0).Kernel;
 
@@ -4516,8 +4515,7 @@ namespace ASTROMIRA_WPF
         private int[,,] CreateIntImageRGB16bitsFromRealFits()
         {
 
-            Fits fitsFile = new Fits();
-            fitsFile = new Fits("C:\\MIRA\\Images\\Astrometry\\COLOR.fit");
+            Fits fitsFile = new Fits("C:\\MIRA\\Images\\Astrometry\\COLOR.fit");
 
             Array[] array = (Array[])fitsFile.GetHDU(0).Kernel;
 
@@ -5591,17 +5589,14 @@ namespace ASTROMIRA_WPF
                 string CRVAL1Expo = CRVAL1Value.Split('E')[1];
 
 
-                double newDegRA = 0;
-
-                newDegRA = GetRA(ref CRVAL1ValueStrick, ref CRVAL1Expo);
+                double newDegRA = GetRA(ref CRVAL1ValueStrick, ref CRVAL1Expo);
 
 
                 //stick DEC value
                 string CRVAL2ValueStrick = CRVAL2Value.Split('E')[0].Replace(" ", "");
                 string CRVAL2Expo = CRVAL2Value.Split('E')[1];
 
-                double decDec = 0;
-                decDec = GetDEC(ref CRVAL2ValueStrick, ref CRVAL2Expo);
+                double decDec = GetDEC(ref CRVAL2ValueStrick, ref CRVAL2Expo);
 
                 string CROTA1ValueStrick = CROTA1Value.Split('E')[0].Replace(" ", "");
                 string CROTA1Expo = CROTA1Value.Split('E')[1];
@@ -5615,18 +5610,15 @@ namespace ASTROMIRA_WPF
 
                 //sync telescope to resolved coordinates
                 string hms = utilitaireASCOM.DegreesToHMS(newDegRA);
-                string dms = utilitaireASCOM.DegreesToDMS(decDec, ":", ":", ":");
 
                 // Goes through an H:M:S string to turn degrees into hours. For example, 180°
                 // becomes "12:00:00", which is 12 hours.
                 double rah = TimeSpan.Parse(hms).TotalHours;
 
-                double decl = decDec;
-
 
 
                 //set JNow coordinates
-                Transform.SetJ2000(rah, decl);
+                Transform.SetJ2000(rah, decDec);
 
                 //sync with JNow coordinates
                 MyTelescope.SyncToCoordinates(Transform.RAApparent, Transform.DECApparent);
