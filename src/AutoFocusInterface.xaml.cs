@@ -183,7 +183,7 @@ namespace ASTROMIRA_WPF
         {
             _bitmapsImages = new List<BitmapImage>();
 
-            for (int i = 0; i < 12; i++)
+            for (int i = 0; i < _totalStep; i++)
             {
                 _bitmapsImages.Add(new BitmapImage());
             }
@@ -232,7 +232,7 @@ namespace ASTROMIRA_WPF
 
         private void ResetAllThumbnails()
         {
-            for (int i = 0; i < 12; i++)
+            for (int i = 0; i < _totalStep; i++)
             {
                 _focusImages[i].Source = thumbnailBi;
                 _focusImages[i].Stretch = Stretch.Uniform;
