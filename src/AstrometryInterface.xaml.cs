@@ -828,7 +828,7 @@ namespace ASTROMIRA_WPF
         
         private void buttonSync_Click(object sender, RoutedEventArgs e)
         {
-            if (!MyTelescope.Tracking.Equals(true))
+            if (!MyTelescope.Tracking)
             {
                 MessageBox.Show("Please activate Tracking first");
                 return;
@@ -857,7 +857,7 @@ namespace ASTROMIRA_WPF
         
         private void buttonGoToPoint_Click(object sender, RoutedEventArgs e)
         {
-            if (!MyTelescope.Tracking.Equals(true))
+            if (!MyTelescope.Tracking)
             {
                 MessageBox.Show("Please activate Tracking first");
                 return;
